@@ -1,0 +1,5 @@
+internal struct GridPosition
+{
+    public int Row;
+    public int Column;
+}
