@@ -1,4 +1,3 @@
-using Gnostice.PDFOne;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;

@@ -62,6 +62,8 @@ namespace SignatureMessageServer
         ReplaceByTable,
         ReplaceByDocument,
         ReplaceByDuplikat,
-        ReplaceByPageNumber
+        ReplaceByPageNumber,
+        ReplaceByFile,
+        ReplaceByTag
     }
 }
