@@ -858,7 +858,7 @@ namespace SignatureMessageServer
                         if (SearchStart != -1)
                         {
                             oMainText.Selection.Start = Start;
-                            oMainText.Selection.Length = SearchStart - Start + 1;
+                            oMainText.Selection.Length = SearchStart - Start + findText_end.Length;
 
                             bool add = false;
                             foreach (string s in list) if (s == oMainText.Selection.Text) { add = true; break; }
@@ -889,7 +889,7 @@ namespace SignatureMessageServer
                         if (SearchStart != -1)
                         {
                             oTextFrame.Selection.Start = Start;
-                            oTextFrame.Selection.Length = SearchStart - Start + 1;
+                            oTextFrame.Selection.Length = SearchStart - Start + findText_end.Length;
 
                             bool add = false;
                             foreach (string s in list) if (s == oTextFrame.Selection.Text) { add = true; break; }
@@ -926,7 +926,7 @@ namespace SignatureMessageServer
                                 if (SearchStart2 != -1)
                                 {
                                     oTextFrame.Selection.Start = Start;
-                                    oTextFrame.Selection.Length = SearchStart2 - Start + 1;
+                                    oTextFrame.Selection.Length = SearchStart2 - Start + findText_end.Length;
 
                                     bool add = false;
                                     foreach (string s in list) if (s == oTextFrame.Selection.Text) { add = true; break; }
@@ -955,7 +955,7 @@ namespace SignatureMessageServer
                         if (SearchStart != -1)
                         {
                             oHeaderFooter.Selection.Start = Start;
-                            oHeaderFooter.Selection.Length = SearchStart - Start + 1;
+                            oHeaderFooter.Selection.Length = SearchStart - Start + findText_end.Length;
 
                             bool add = false;
                             foreach (string s in list)
@@ -1050,9 +1050,10 @@ namespace SignatureMessageServer
 
         public string ExtractParameter(string Text)
         {
-            int Start = Text.IndexOf('<');
-            int Stop = Text.IndexOf('>');
-            if (Start > -1 && Stop > -1)
+            int Start = Text.IndexOf('>');
+            int Stop = Text.LastIndexOf("/>");
+            if (Start > Stop) Start = Text.IndexOf(':');
+            if (Start > -1 && Stop > Start)
             {
                 return Text.Substring(Start + 1, Stop - Start - 1);
             }
@@ -1263,7 +1264,7 @@ namespace SignatureMessageServer
 
                 for (int i = 0; i < optionalPrinterTexts.Count; i++)
                 {
-                    string Parameter = optionalPrinterTexts[i].Substring(10, optionalPrinterTexts[i].Length - 11);
+                    string Parameter = ExtractParameter(optionalPrinterTexts[i]);
 
                     string[] PrinterInformation = Parameter.Split(',');
                     if (PrinterInformation.Length >= 1)

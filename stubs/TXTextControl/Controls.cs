@@ -10,13 +10,11 @@ namespace TXTextControl
     public class ServerTextControl : IDisposable
     {
         internal readonly Document Doc = new Document();
-
         public ServerTextControl() { BackColor = Color.White; }
         public void Create() { }
         public void Dispose() { Doc.Reset(); }
         public object SpellChecker { get; set; }
         public Color BackColor { get; set; }
-
         public Selection Selection { get { return Doc.Main.Selection; } }
         public void Select(int start, int length) { Doc.Main.Selection.Set(start, length); }
         public void SelectAll() { Select(0, int.MaxValue); }
@@ -33,9 +31,7 @@ namespace TXTextControl
         public ImageCollection Images { get { return Doc.Main.Images; } }
         public SectionCollection Sections { get { return Doc.Sections; } }
         public TextPartCollection TextParts { get { return Doc.TextParts; } }
-
         public void Print(PrintDocument printDocument) { Doc.Print(printDocument); }
-
         public void Load(string path, StreamType streamType) { Formats.LoadFile(Doc, path, streamType); }
         public void Load(string path, StreamType streamType, LoadSettings settings) { Formats.LoadFile(Doc, path, streamType); }
         public void Load(string text, StringStreamType streamType) { Formats.LoadText(Doc, text, (StreamType)streamType, null); }
@@ -59,11 +55,9 @@ namespace TXTextControl
             box.TextChanged += BoxChanged;
             Doc.Changed += (s, e) => ShowDocument();
         }
-
         public ButtonBar ButtonBar { get; set; }
         public StatusBar StatusBar { get; set; }
         public ViewMode ViewMode { get; set; }
-
         public Selection Selection { get { return Doc.Main.Selection; } }
         public void SelectAll() { Doc.Main.Selection.Set(0, int.MaxValue); }
         public MeasuringUnit PageUnit { get { return Doc.Unit; } set { Doc.Unit = value; } }

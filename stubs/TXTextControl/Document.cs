@@ -29,20 +29,8 @@ namespace TXTextControl
         public readonly TextPartCollection TextParts;
         public event EventHandler Changed;
 
-        public Document()
-        {
-            Main = new MainText(this);
-            Sections = new SectionCollection(this);
-            TextParts = new TextPartCollection(this);
-            SectionList.Add(new Section(this));
-        }
-
-        public void Reset()
-        {
-            Main.Clear();
-            SectionList.Clear();
-            SectionList.Add(new Section(this));
-        }
+        public Document() { Main = new MainText(this); Sections = new SectionCollection(this); TextParts = new TextPartCollection(this); Reset(); }
+        public void Reset() { Main.Clear(); SectionList.Clear(); SectionList.Add(new Section(this)); }
 
         public void OnChanged(TextPart part) { if (part == Main && Changed != null) Changed(this, EventArgs.Empty); }
 
@@ -144,8 +132,7 @@ namespace TXTextControl
 
         public Page[] GetPages()
         {
-            return Paginate().Select(p => new Page(p.Number, new Rectangle(0, (int)p.Top,
-                (int)p.Section.Format.Width, (int)p.Section.Format.Height))).ToArray();
+            return Paginate().Select(p => new Page(p.Number, new Rectangle(0, (int)p.Top, (int)p.Section.Format.Width, (int)p.Section.Format.Height))).ToArray();
         }
 
         // ---- printing ----
@@ -157,29 +144,23 @@ namespace TXTextControl
             int next = 0;
             PrintPageEventHandler handler = (sender, e) =>
             {
-                if (next < pages.Count)
-                {
-                    var hard = new PointF(e.PageSettings.HardMarginX, e.PageSettings.HardMarginY);
-                    RenderPage(e.Graphics, pages[next], pages.Count, hard);
-                }
-                next++;
-                e.HasMorePages = next < pages.Count;
+                if (next < pages.Count) RenderPage(e.Graphics, pages[next], pages.Count, new PointF(e.PageSettings.HardMarginX, e.PageSettings.HardMarginY));
+                e.HasMorePages = ++next < pages.Count;
             };
             printDocument.PrintPage += handler;
             try { printDocument.Print(); }
             finally { printDocument.PrintPage -= handler; }
         }
 
-        /// <summary>Draws header, main text lines, footer and page-fixed images of a page (hardMargin in 1/100 inch).</summary>
+        /// <summary>Draws header, main text lines, footer and page-fixed images of a page. Like the project's own PrintPage
+        /// handlers it keeps the Graphics' units (printer default: 1/100 inch); hardMargin is in 1/100 inch too.</summary>
         public void RenderPage(Graphics g, PageInfo page, int pageCount, PointF hardMargin)
         {
             var state = g.Save();
             var fonts = new Dictionary<string, Font>();
             try
             {
-                g.PageUnit = GraphicsUnit.Point;
-                g.PageScale = 1;
-                g.TranslateTransform(-hardMargin.X * 0.72f, -hardMargin.Y * 0.72f);
+                g.TranslateTransform(-hardMargin.X, -hardMargin.Y);
                 SectionFormat f = page.Section.Format;
                 double left = f.Margins[0], width = f.Width - f.Margins[0] - f.Margins[1], y = f.Margins[2];
                 TextPart header = page.Section.PartFor(page.FirstOfSection, true), footer = page.Section.PartFor(page.FirstOfSection, false);
@@ -248,18 +229,20 @@ namespace TXTextControl
             using (var format = (StringFormat)StringFormat.GenericTypographic.Clone())
             {
                 format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
-                float w = g.MeasureString(s, font, PointF.Empty, format).Width, px = (float)(x / 20), py = (float)(y / 20);
-                if (f.BackColor.A > 0) using (var b = new SolidBrush(f.BackColor)) g.FillRectangle(b, px, py, w, f.FontSize * 1.2f / 20);
-                using (var b = new SolidBrush(f.ForeColor)) g.DrawString(s, font, b, px, py, format);
-                return x + w * 20;
+                float w = g.MeasureString(s, font, PointF.Empty, format).Width;
+                if (f.BackColor.A > 0) using (var b = new SolidBrush(f.BackColor)) g.FillRectangle(b, U(x), U(y), w, U(f.FontSize * 1.2));
+                using (var b = new SolidBrush(f.ForeColor)) g.DrawString(s, font, b, U(x), U(y), format);
+                return x + w * 14.4;
             }
         }
 
         private static void DrawImage(Graphics g, Image img, double x, double y)
         {
             var bmp = img.Bitmap;
-            if (bmp != null) g.DrawImage(bmp, (float)(x / 20), (float)(y / 20), (float)(img.WidthTwips / 20), (float)(img.HeightTwips / 20));
+            if (bmp != null) g.DrawImage(bmp, U(x), U(y), U(img.WidthTwips), U(img.HeightTwips));
         }
+
+        private static float U(double twips) { return (float)(twips / 14.4); }   // twips to 1/100 inch
     }
 
     /// <summary>A part of the document with its own page format and headers/footers; it starts a new page.</summary>

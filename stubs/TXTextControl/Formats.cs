@@ -17,21 +17,13 @@ namespace TXTextControl
         private const int Version = 1;
         private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
         private static readonly Encoding Ansi = GetAnsi();
-        private static readonly HashSet<string> RtfSkipped = new HashSet<string> {
-            "fonttbl", "colortbl", "stylesheet", "info", "pict", "object", "fldinst", "header", "headerl", "headerr", "headerf",
-            "footer", "footerl", "footerr", "footerf", "footnote", "listtable", "listoverridetable", "rsidtbl", "generator",
-            "themedata", "colorschememapping", "datastore", "latentstyles", "xmlnstbl" };
+        private static readonly HashSet<string> RtfSkipped = new HashSet<string>(("fonttbl colortbl stylesheet info pict object fldinst header headerl "
+            + "headerr headerf footer footerl footerr footerf footnote listtable listoverridetable rsidtbl generator themedata datastore latentstyles").Split(' '));
 
-        private static Encoding GetAnsi()
-        {
-            try { return Encoding.GetEncoding(1252); } catch (Exception) { return Latin1; }
-        }
+        private static Encoding GetAnsi() { try { return Encoding.GetEncoding(1252); } catch (Exception) { return Latin1; } }
 
         public static bool IsInternal(StreamType t)
-        {
-            return t == StreamType.InternalUnicodeFormat || t == StreamType.MSWord || t == StreamType.WordprocessingML
-                || t == StreamType.AdobePDF || t == StreamType.AdobePDFA;
-        }
+        { return t != StreamType.PlainText && t != StreamType.PlainAnsiText && t != StreamType.RichTextFormat && t != StreamType.HTMLFormat; }
 
         // ---- files ----
 
@@ -246,8 +238,7 @@ namespace TXTextControl
                 foreach (var sec in doc.SectionList)
                 {
                     SectionFormat f = sec.Format;
-                    w.Write(sec.Start); w.Write(f.Width); w.Write(f.Height);
-                    foreach (double m in f.Margins) w.Write(m);
+                    w.Write(sec.Start); w.Write(f.Width); w.Write(f.Height); foreach (double m in f.Margins) w.Write(m);
                     w.Write(f.RestartPageNumbering);
                     w.Write(sec.HeadersAndFooters.Count);
                     foreach (var hf in sec.HeadersAndFooters.Items) { w.Write((int)hf.Type); WritePart(w, hf); }
@@ -276,11 +267,7 @@ namespace TXTextControl
                     for (int k = 0; k < 4; k++) f.Margins[k] = r.ReadDouble();
                     f.RestartPageNumbering = r.ReadBoolean();
                     for (int h = r.ReadInt32(); h > 0; h--)
-                    {
-                        var type = (HeaderFooterType)r.ReadInt32();
-                        sec.HeadersAndFooters.Add(type);
-                        ReadPart(r, sec.HeadersAndFooters.GetItem(type));
-                    }
+                    { var type = (HeaderFooterType)r.ReadInt32(); sec.HeadersAndFooters.Add(type); ReadPart(r, sec.HeadersAndFooters.GetItem(type)); }
                     doc.SectionList.Add(sec);
                 }
                 ReadPart(r, doc.Main);
@@ -289,15 +276,9 @@ namespace TXTextControl
             doc.OnChanged(doc.Main);
         }
 
-        private static void WriteFormat(BinaryWriter w, CharFormat f)
-        {
-            w.Write(f.FontName); w.Write(f.FontSize); w.Write(f.ForeColor.ToArgb()); w.Write(f.BackColor.ToArgb());
-        }
-
+        private static void WriteFormat(BinaryWriter w, CharFormat f) { w.Write(f.FontName); w.Write(f.FontSize); w.Write(f.ForeColor.ToArgb()); w.Write(f.BackColor.ToArgb()); }
         private static CharFormat ReadFormat(BinaryReader r)
-        {
-            return new CharFormat(r.ReadString(), r.ReadInt32(), System.Drawing.Color.FromArgb(r.ReadInt32()), System.Drawing.Color.FromArgb(r.ReadInt32()));
-        }
+        { return new CharFormat(r.ReadString(), r.ReadInt32(), System.Drawing.Color.FromArgb(r.ReadInt32()), System.Drawing.Color.FromArgb(r.ReadInt32())); }
 
         private static void WritePart(BinaryWriter w, TextPart p)
         {
@@ -336,42 +317,32 @@ namespace TXTextControl
         private static void ReadPart(BinaryReader r, TextPart p)
         {
             p.Content.Append(r.ReadString());
-            for (int n = r.ReadInt32(); n > 0; n--)
-            {
-                int length = r.ReadInt32();
-                p.Formats.AddRange(Enumerable.Repeat(ReadFormat(r), length));
-            }
+            for (int n = r.ReadInt32(); n > 0; n--) { int length = r.ReadInt32(); p.Formats.AddRange(Enumerable.Repeat(ReadFormat(r), length)); }
             if (p.Formats.Count != p.Content.Length) throw new FormatException("Broken document: formats do not cover the text.");
             p.BaseFormat = ReadFormat(r);
             for (int n = r.ReadInt32(); n > 0; n--)
             {
                 var img = new Image { Name = r.ReadString() };
                 string file = r.ReadString();
-                img.Restore(file, r.ReadBytes(r.ReadInt32()));
-                if (img.Data.Length == 0) img.Restore(file, null);
-                img.Size = new System.Drawing.Size(r.ReadInt32(), r.ReadInt32());
-                img.HorizontalScaling = r.ReadInt32(); img.VerticalScaling = r.ReadInt32();
+                byte[] data = r.ReadBytes(r.ReadInt32());
+                img.Restore(file, data.Length > 0 ? data : null);
+                img.Size = new System.Drawing.Size(r.ReadInt32(), r.ReadInt32()); img.HorizontalScaling = r.ReadInt32(); img.VerticalScaling = r.ReadInt32();
                 img.Sizeable = r.ReadBoolean(); img.Moveable = r.ReadBoolean(); img.SaveMode = (ImageSaveMode)r.ReadInt32();
-                img.TextPosition = r.ReadInt32(); img.PageNumber = r.ReadInt32();
-                img.Location = new System.Drawing.Point(r.ReadInt32(), r.ReadInt32());
-                img.InsertionMode = (ImageInsertionMode)r.ReadInt32(); img.ZIndex = r.ReadInt32();
-                img.Owner = p;
+                img.TextPosition = r.ReadInt32(); img.PageNumber = r.ReadInt32(); img.Location = new System.Drawing.Point(r.ReadInt32(), r.ReadInt32());
+                img.InsertionMode = (ImageInsertionMode)r.ReadInt32(); img.ZIndex = r.ReadInt32(); img.Owner = p;
                 p.ImageList.Add(img);
             }
             for (int n = r.ReadInt32(); n > 0; n--)
             {
-                var af = new ApplicationField { Name = r.ReadString() };
-                af.Start = r.ReadInt32(); af.End = r.ReadInt32();
+                var af = new ApplicationField { Name = r.ReadString(), Owner = p, Start = r.ReadInt32(), End = r.ReadInt32() };
                 af.DoubledInputPosition = r.ReadBoolean(); af.Deleteable = r.ReadBoolean(); af.Editable = r.ReadBoolean(); af.ShowActivated = r.ReadBoolean();
-                af.Owner = p;
                 p.FieldList.Add(af);
             }
             for (int n = r.ReadInt32(); n > 0; n--)
             {
                 int pos = r.ReadInt32();
-                var pf = new PageNumberField(r.ReadInt32(), (NumberFormat)r.ReadInt32()) { ShowNumberOfPages = r.ReadBoolean(), DoubledInputPosition = r.ReadBoolean() };
-                pf.Position = pos; pf.Owner = p;
-                p.PageFieldList.Add(pf);
+                p.PageFieldList.Add(new PageNumberField(r.ReadInt32(), (NumberFormat)r.ReadInt32())
+                    { ShowNumberOfPages = r.ReadBoolean(), DoubledInputPosition = r.ReadBoolean(), Position = pos, Owner = p });
             }
         }
     }

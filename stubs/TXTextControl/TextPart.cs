@@ -18,13 +18,9 @@ namespace TXTextControl
         public readonly int FontSize;                 // twips (180 = 9 pt)
         public readonly Color ForeColor, BackColor;
 
-        public CharFormat(string fontName, int fontSize, Color fore, Color back)
-        { FontName = fontName; FontSize = fontSize; ForeColor = fore; BackColor = back; }
-
+        public CharFormat(string fontName, int fontSize, Color fore, Color back) { FontName = fontName; FontSize = fontSize; ForeColor = fore; BackColor = back; }
         public bool SameAs(CharFormat o)
-        {
-            return o.FontName == FontName && o.FontSize == FontSize && o.ForeColor.ToArgb() == ForeColor.ToArgb() && o.BackColor.ToArgb() == BackColor.ToArgb();
-        }
+        { return o.FontName == FontName && o.FontSize == FontSize && o.ForeColor.ToArgb() == ForeColor.ToArgb() && o.BackColor.ToArgb() == BackColor.ToArgb(); }
     }
 
     /// <summary>A piece of text with formats, selection, images and fields (the main text, a header/footer or a text frame).</summary>
@@ -64,14 +60,12 @@ namespace TXTextControl
             return pos;
         }
 
-        internal static string Normalize(string s)
-        {
-            return (s ?? "").Replace("\r\n", "\n").Replace('\r', '\n');
-        }
+        internal static string Normalize(string s) { return (s ?? "").Replace("\r\n", "\n").Replace('\r', '\n'); }
 
         internal void Clear()
         {
             Content.Length = 0; Formats.Clear(); BaseFormat = CharFormat.Default;
+            ImageList.ForEach(i => i.Owner = null); FieldList.ForEach(f => f.Owner = null); PageFieldList.ForEach(f => f.Owner = null);
             ImageList.Clear(); FieldList.Clear(); PageFieldList.Clear();
             Selection.Set(0, 0);
         }
@@ -110,8 +104,7 @@ namespace TXTextControl
 
         internal void SetFieldText(ApplicationField field, string text)
         {
-            int s = field.Start;
-            int n = Edit(s, field.End - s, text, null);
+            int s = field.Start, n = Edit(s, field.End - s, text, null);
             field.Start = s; field.End = s + n;
         }
 
@@ -135,7 +128,6 @@ namespace TXTextControl
     }
 
     public class MainText : TextPart { internal MainText(Document doc) : base(doc) { } }
-
     /// <summary>A text frame; the stand-in never creates any, so its collections stay empty.</summary>
     public class TextFrame : TextPart { internal TextFrame(Document doc) : base(doc) { } }
 
@@ -182,34 +174,18 @@ namespace TXTextControl
         private CharFormat Current { get { return part.FormatAt(Start, Length); } }
         private void Apply(Func<CharFormat, CharFormat> change) { part.ApplyFormat(Start, Length, change); }
 
-        public Color ForeColor
-        {
-            get { return Current.ForeColor; }
-            set { Apply(f => new CharFormat(f.FontName, f.FontSize, value, f.BackColor)); }
-        }
-        public Color TextBackColor
-        {
-            get { return Current.BackColor; }
-            set { Apply(f => new CharFormat(f.FontName, f.FontSize, f.ForeColor, value)); }
-        }
-        public string FontName
-        {
-            get { return Current.FontName; }
-            set { Apply(f => new CharFormat(value, f.FontSize, f.ForeColor, f.BackColor)); }
-        }
+        public Color ForeColor { get { return Current.ForeColor; } set { Apply(f => new CharFormat(f.FontName, f.FontSize, value, f.BackColor)); } }
+        public Color TextBackColor { get { return Current.BackColor; } set { Apply(f => new CharFormat(f.FontName, f.FontSize, f.ForeColor, value)); } }
+        public string FontName { get { return Current.FontName; } set { Apply(f => new CharFormat(value, f.FontSize, f.ForeColor, f.BackColor)); } }
         /// <summary>Font size in twips (180 = 9 pt).</summary>
-        public int FontSize
-        {
-            get { return Current.FontSize; }
-            set { Apply(f => new CharFormat(f.FontName, value, f.ForeColor, f.BackColor)); }
-        }
+        public int FontSize { get { return Current.FontSize; } set { Apply(f => new CharFormat(f.FontName, value, f.ForeColor, f.BackColor)); } }
     }
 
     /// <summary>Base of the collections: enumerates a snapshot, so the project may add and remove while it enumerates.</summary>
     public abstract class ItemCollection<T> : IEnumerable<T>
     {
-        internal ItemCollection(List<T> items) { Items = items; }
         internal readonly List<T> Items;
+        internal ItemCollection(List<T> items) { Items = items; }
         public int Count { get { return Items.Count; } }
         public IEnumerator<T> GetEnumerator() { return ((IEnumerable<T>)Items.ToArray()).GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
@@ -221,22 +197,10 @@ namespace TXTextControl
         internal ImageCollection(TextPart owner) : base(owner.ImageList) { part = owner; }
 
         /// <summary>Adds an image standing at a text position (clamped to the text).</summary>
-        public bool Add(Image image, int textPosition)
-        {
-            Take(image);
-            image.PageNumber = 0;
-            image.TextPosition = Math.Max(0, Math.Min(textPosition, part.Length));
-            return true;
-        }
+        public bool Add(Image image, int textPosition) { return Take(image, 0, Math.Max(0, Math.Min(textPosition, part.Length)), Point.Empty, 0); }
 
         /// <summary>Adds an image fixed on a page at a location in twips from the page's top left corner.</summary>
-        public bool Add(Image image, int page, Point location, ImageInsertionMode insertionMode)
-        {
-            Take(image);
-            image.PageNumber = Math.Max(1, page); image.Location = location; image.InsertionMode = insertionMode;
-            image.TextPosition = -1;
-            return true;
-        }
+        public bool Add(Image image, int page, Point location, ImageInsertionMode insertionMode) { return Take(image, Math.Max(1, page), -1, location, insertionMode); }
 
         public bool Remove(Image image)
         {
@@ -246,12 +210,13 @@ namespace TXTextControl
             return true;
         }
 
-        private void Take(Image image)
+        private bool Take(Image image, int page, int position, Point location, ImageInsertionMode mode)
         {
             if (image.Owner != null) image.Owner.ImageList.Remove(image);
-            image.Owner = part;
+            image.Owner = part; image.PageNumber = page; image.TextPosition = position; image.Location = location; image.InsertionMode = mode;
             Items.Add(image);
             part.Doc.OnChanged(part);
+            return true;
         }
     }
 
@@ -264,9 +229,7 @@ namespace TXTextControl
         public bool Add(ApplicationField field)
         {
             if (field.Owner != null) return false;
-            string text = field.Text;
-            int s = part.Selection.Start;
-            int n = part.Edit(s, part.Selection.Length, text, null);
+            int s = part.Selection.Start, n = part.Edit(s, part.Selection.Length, field.Text, null);
             field.Owner = part; field.Start = s; field.End = s + n;
             Items.Add(field);
             part.Selection.Set(s + n, 0);
@@ -291,7 +254,6 @@ namespace TXTextControl
     }
 
     public class TextFrameCollection : ItemCollection<TextFrame> { internal TextFrameCollection() : base(new List<TextFrame>()) { } }
-
     /// <summary>The text parts of a document: its main text (the stand-in has no text frames).</summary>
     public class TextPartCollection : ItemCollection<TextPart> { internal TextPartCollection(Document doc) : base(new List<TextPart> { doc.Main }) { } }
 }

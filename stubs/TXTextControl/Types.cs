@@ -21,12 +21,8 @@ namespace TXTextControl
     public enum NumberFormat { ArabicNumbers }
     public enum ViewMode { Pagewise }
 
-    public class LoadSettings
-    {
-        public ApplicationFieldFormat ApplicationFieldFormat { get; set; }
-        public string[] ApplicationFieldTypeNames { get; set; }
-    }
-
+    /// <summary>Carried only: the stand-in reads every field whatever these say.</summary>
+    public class LoadSettings { public ApplicationFieldFormat ApplicationFieldFormat { get; set; } public string[] ApplicationFieldTypeNames { get; set; } }
     public class SaveSettings { }
 
     /// <summary>Page width and height in the document's current PageUnit (a copy: assign it back to change the page).</summary>
@@ -75,23 +71,16 @@ namespace TXTextControl
         private static int zCounter;
         private string fileName = "";
         private Bitmap bitmap;
-        internal byte[] Data;
+        internal byte[] Data;                    // PNG
         internal TextPart Owner;
-        internal int PageNumber;                 // 0: stands at TextPosition; else fixed on that page at Location (twips)
+        internal int PageNumber, ZIndex;         // PageNumber 0: stands at TextPosition; else fixed on that page at Location (twips)
         internal Point Location;
         internal ImageInsertionMode InsertionMode;
-        internal int ZIndex;
-
         public Image() { Name = ""; HorizontalScaling = 100; VerticalScaling = 100; TextPosition = -1; }
         public Image(System.Drawing.Image image) : this() { SetImage(image); }
-
         public string Name { get; set; }
         /// <summary>Setting it loads the picture from that file.</summary>
-        public string FileName
-        {
-            get { return fileName; }
-            set { using (var b = new Bitmap(value)) SetImage(b); fileName = value; }
-        }
+        public string FileName { get { return fileName; } set { using (var b = new Bitmap(value)) SetImage(b); fileName = value; } }
         /// <summary>Size in pixels (at 96 dpi); the printed size is Size scaled by the percentages below.</summary>
         public Size Size { get; set; }
         public int HorizontalScaling { get; set; }
@@ -101,7 +90,6 @@ namespace TXTextControl
         public ImageSaveMode SaveMode { get; set; }
         /// <summary>Zero-based text position in its text part; -1 for page-fixed or not yet inserted images.</summary>
         public int TextPosition { get; internal set; }
-
         public void ChangeZOrder(ZOrder order) { ZIndex = ++zCounter; }
 
         internal void SetImage(System.Drawing.Image image)
@@ -130,7 +118,6 @@ namespace TXTextControl
 
         internal double WidthTwips { get { return Size.Width * 15.0 * HorizontalScaling / 100; } }
         internal double HeightTwips { get { return Size.Height * 15.0 * VerticalScaling / 100; } }
-
         internal void Restore(string file, byte[] data) { fileName = file; Data = data; bitmap = null; }
     }
 
@@ -159,17 +146,12 @@ namespace TXTextControl
     {
         internal TextPart Owner;
         internal int Position;
-
         public PageNumberField(int startNumber, NumberFormat numberFormat) { StartNumber = startNumber; NumberFormat = numberFormat; }
         public int StartNumber { get; set; }
         public NumberFormat NumberFormat { get; set; }
         public bool ShowNumberOfPages { get; set; }
         public bool DoubledInputPosition { get; set; }
-
-        internal string Display(int pageNumber, int pageCount)
-        {
-            return (ShowNumberOfPages ? pageCount : pageNumber + StartNumber - 1).ToString();
-        }
+        internal string Display(int pageNumber, int pageCount) { return (ShowNumberOfPages ? pageCount : pageNumber + StartNumber - 1).ToString(); }
     }
 
     public class ButtonBar : Control { }
