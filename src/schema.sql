@@ -118,17 +118,4 @@ CREATE TABLE hausarzt (
     email    varchar(80)
 );
 
-CREATE TABLE ueberweiser (
-    id       integer PRIMARY KEY,
-    titel    varchar(30),
-    anrede   varchar(30),
-    name     varchar(60),
-    vorname  varchar(60),
-    strasse  varchar(60),
-    plz      varchar(10),
-    ort      varchar(50),
-    telefon1 varchar(30),
-    telefon2 varchar(30),
-    fax      varchar(30),
-    email    varchar(80)
-);
+CREATE TABLE ueberweiser (LIKE hausarzt INCLUDING ALL);
