@@ -6,7 +6,8 @@ cd "$top"
 dotnet build tests/SignatureMessageServer.Tests/SignatureMessageServer.Tests.csproj -c Release -nologo -v q || exit 1
 bash scripts/services.sh || exit 1
 out=tests/SignatureMessageServer.Tests/bin/Release
-xvfb-run -a -s "-screen 0 1280x1024x24" env LD_PRELOAD="$top/$out/libiomap.so" mono "$out/xunit.console.exe" "$out/SignatureMessageServer.Tests.dll" \
+export MONO_IOMAP=all
+xvfb-run -a -s "-screen 0 1280x1024x24" mono "$out/xunit.console.exe" "$out/SignatureMessageServer.Tests.dll" \
     -noappdomain -parallel none -xml "$out/TestResult.xml"
 rc=$?
 summary=$(grep -o '<assembly [^>]*>' "$out/TestResult.xml" 2>/dev/null | head -n 1)
