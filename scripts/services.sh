@@ -15,3 +15,10 @@ DROP DATABASE IF EXISTS signature;
 CREATE DATABASE signature OWNER signature;
 SQL
 PGPASSWORD=signature psql -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U signature -d signature -f /tmp/signature-schema.sql
+
+# CUPS (no systemd: cupsd daemonizes) with the cups-pdf queue "PDF"; a job arrives as a PDF in the Out folder of
+# /etc/cups/cups-pdf.conf, on Debian ${HOME}/PDF of the job's user (root: /root/PDF)
+lpstat -r 2>/dev/null | grep -q 'is running' || /usr/sbin/cupsd
+for i in $(seq 1 30); do lpstat -r 2>/dev/null | grep -q 'is running' && break; sleep 1; done
+lpstat -v PDF >/dev/null 2>&1 || lpadmin -p PDF -v cups-pdf:/ -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd
+cupsenable PDF && cupsaccept PDF

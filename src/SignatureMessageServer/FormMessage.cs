@@ -30,9 +30,15 @@ namespace SignatureMessageServer
             this.listBoxInfo.Items.Add(DateTime.Now.ToString("HH:mm:ss") + "  " + artText + ": " + Text);
         }
 
+        // absolut, damit Mono (MONO_IOMAP) den Windows-Pfaden des Programms in den Praxisordner folgen kann
+        private string DMLocalIni()
+        {
+            return Path.GetFullPath(this.ini.ReadString("DM", "LocalIni", ""));
+        }
+
         private string PraxisPfad()
         {
-            return Path.GetDirectoryName(this.ini.ReadString("DM", "LocalIni", ""));
+            return Path.GetDirectoryName(DMLocalIni());
         }
 
         private bool AktuellerPatient(JalririaClass praxis, ref int PatNr, ref string Name, ref string Vorname, ref string GebDatum)
@@ -63,7 +69,7 @@ namespace SignatureMessageServer
                 patNr, vorname, name, gebDatum,
                 this.ini.ReadString("Benutzer", "Behandler", ""),
                 this.ini.ReadString("Benutzer", "Helfer", ""),
-                this.ini.ReadString("DM", "LocalIni", ""),
+                DMLocalIni(),
                 this.ini.ReadString("DM", "SystIni", ""));
             formEmail.Show(this);
         }

@@ -152,15 +152,20 @@ namespace TXTextControl
             finally { printDocument.PrintPage -= handler; }
         }
 
-        /// <summary>Draws header, main text lines, footer and page-fixed images of a page. Like the project's own PrintPage
-        /// handlers it keeps the Graphics' units (printer default: 1/100 inch); hardMargin is in 1/100 inch too.</summary>
+        /// <summary>Draws header, main text lines, footer and page-fixed images of a page, in points with fonts sized in world
+        /// units: on a printer's Graphics libgdiplus (Mono) takes text positions as points and point font sizes at 96 dpi
+        /// whatever the page unit, GDI+ converts them; in points both agree. hardMargin is in 1/100 inch.</summary>
         public void RenderPage(Graphics g, PageInfo page, int pageCount, PointF hardMargin)
         {
+            GraphicsUnit unit = g.PageUnit;
+            float scale = g.PageScale;
             var state = g.Save();
             var fonts = new Dictionary<string, Font>();
             try
             {
-                g.TranslateTransform(-hardMargin.X, -hardMargin.Y);
+                g.PageUnit = GraphicsUnit.Point;
+                g.PageScale = 1;
+                g.TranslateTransform(-hardMargin.X * 0.72f, -hardMargin.Y * 0.72f);
                 SectionFormat f = page.Section.Format;
                 double left = f.Margins[0], width = f.Width - f.Margins[0] - f.Margins[1], y = f.Margins[2];
                 TextPart header = page.Section.PartFor(page.FirstOfSection, true), footer = page.Section.PartFor(page.FirstOfSection, false);
@@ -178,6 +183,8 @@ namespace TXTextControl
             {
                 foreach (var font in fonts.Values) font.Dispose();
                 g.Restore(state);
+                g.PageUnit = unit;
+                g.PageScale = scale;
             }
         }
 
@@ -222,27 +229,27 @@ namespace TXTextControl
             if (!fonts.TryGetValue(key, out font))
             {
                 float size = Math.Max(1, f.FontSize / 20f);
-                try { font = new Font(f.FontName, size, GraphicsUnit.Point); }
-                catch (ArgumentException) { font = new Font(FontFamily.GenericSansSerif, size, GraphicsUnit.Point); }
+                try { font = new Font(f.FontName, size, GraphicsUnit.World); }
+                catch (ArgumentException) { font = new Font(FontFamily.GenericSansSerif, size, GraphicsUnit.World); }
                 fonts[key] = font;
             }
             using (var format = (StringFormat)StringFormat.GenericTypographic.Clone())
             {
                 format.FormatFlags |= StringFormatFlags.MeasureTrailingSpaces;
                 float w = g.MeasureString(s, font, PointF.Empty, format).Width;
-                if (f.BackColor.A > 0) using (var b = new SolidBrush(f.BackColor)) g.FillRectangle(b, U(x), U(y), w, U(f.FontSize * 1.2));
-                using (var b = new SolidBrush(f.ForeColor)) g.DrawString(s, font, b, U(x), U(y), format);
-                return x + w * 14.4;
+                if (f.BackColor.A > 0) using (var b = new SolidBrush(f.BackColor)) g.FillRectangle(b, P(x), P(y), w, P(f.FontSize * 1.2));
+                using (var b = new SolidBrush(f.ForeColor)) g.DrawString(s, font, b, P(x), P(y), format);
+                return x + w * 20;
             }
         }
 
         private static void DrawImage(Graphics g, Image img, double x, double y)
         {
             var bmp = img.Bitmap;
-            if (bmp != null) g.DrawImage(bmp, U(x), U(y), U(img.WidthTwips), U(img.HeightTwips));
+            if (bmp != null) g.DrawImage(bmp, P(x), P(y), P(img.WidthTwips), P(img.HeightTwips));
         }
 
-        private static float U(double twips) { return (float)(twips / 14.4); }   // twips to 1/100 inch
+        private static float P(double twips) { return (float)(twips / 20); }   // twips to points
     }
 
     /// <summary>A part of the document with its own page format and headers/footers; it starts a new page.</summary>
