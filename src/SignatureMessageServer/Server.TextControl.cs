@@ -1174,7 +1174,7 @@ namespace SignatureMessageServer
                     if (File.Exists(HeaderFileName))
                     {
                         ReplaceTextParameters rtp = new ReplaceTextParameters();
-                        rtp.SectionType = ReplaceSectionType.SectionHeaderFooter;
+                        rtp.SectionType = ReplaceSectionType.SectionComplete;
                         rtp.Type = ReplaceTextType.ReplaceByText;
                         rtp.findText = HeaderFooterText[0];
                         rtp.newText = "";

@@ -63,7 +63,7 @@ namespace TXTextControl
                 for (int k = s; k < end; k++) h = Math.Max(h, p.Formats[k].FontSize);
                 if (h == 0) h = p.FormatAt(s, 0).FontSize;
                 lines.Add(new Line { Start = s, End = end, Height = h * 1.2, PageBreak = brk == '\f' });
-                if (brk == '\0' && i >= to) break;
+                if (brk != '\f' && i >= to) break;     // a final line break opens no line, a final page break a page
             }
             foreach (var img in p.ImageList)                 // an image makes its line as tall as itself
             {
