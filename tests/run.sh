@@ -7,7 +7,7 @@ dotnet build tests/SignatureMessageServer.Tests/SignatureMessageServer.Tests.csp
 bash scripts/services.sh || exit 1
 out=tests/SignatureMessageServer.Tests/bin/Release
 export MONO_IOMAP=all
-xvfb-run -a -s "-screen 0 1280x1024x24" mono "$out/xunit.console.exe" "$out/SignatureMessageServer.Tests.dll" \
+timeout 1800 xvfb-run -a -s "-screen 0 1280x1024x24" mono "$out/xunit.console.exe" "$out/SignatureMessageServer.Tests.dll" \
     -noappdomain -parallel none -xml "$out/TestResult.xml"
 rc=$?
 summary=$(grep -o '<assembly [^>]*>' "$out/TestResult.xml" 2>/dev/null | head -n 1)
