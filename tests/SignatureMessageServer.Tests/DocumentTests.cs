@@ -151,7 +151,7 @@ namespace SignatureMessageServer.Tests
 
             using (FormWatcher watcher = new FormWatcher())    // a failed load shows its exception
             {
-                foreach (string ext in new[] { ".txt", ".rtf", ".tx" })
+                foreach (string ext in new[] { ".txt", ".rtf", ".tx", ".docx", ".pdf" })
                 {
                     string file = Path.Combine(praxis, "Ergebnis" + ext);
                     Assert.True(rc.SaveDocument(file), ext);
@@ -174,6 +174,21 @@ namespace SignatureMessageServer.Tests
                 fromHtml.SetHTML(html);
                 Assert.Equal(text, fromHtml.GetText());
                 Assert.Equal(html, fromHtml.GetHTML());
+
+                // HTML as files: the images written beside it, referenced by their files
+                string folder = Path.Combine(praxis, "Html");
+                Directory.CreateDirectory(folder);
+                string htm = rc.GetHTMLAsFiles(folder);
+                Assert.Equal(Path.Combine(folder, "HTML.htm"), htm);
+                MatchCollection sources = Regex.Matches(File.ReadAllText(htm), "<img src=\"([^\"]+)\"");
+                Assert.Equal(2, sources.Count);
+                foreach (Match m in sources)
+                    Assert.True(File.Exists(Path.Combine(folder, m.Groups[1].Value)), m.Groups[1].Value);
+
+                // the signed PDF as it was handed over
+                rc.PdfData = new byte[] { 0x25, 0x50, 0x44, 0x46, 0x0A };
+                Assert.True(rc.SaveSignedPDF(Path.Combine(praxis, "Signiert.pdf")));
+                Assert.Equal(rc.PdfData, File.ReadAllBytes(Path.Combine(praxis, "Signiert.pdf")));
 
                 // the editor control through TXHelperClass: saved and loaded again, the same text
                 TextControl editor = new TextControl();
@@ -238,7 +253,7 @@ namespace SignatureMessageServer.Tests
         }
 
         [Fact]
-        public void PrepareDocument_SimpleText_FillsThePlainText()
+        public void PlainTextAndThreadMethod_AreFilledForThePatient()
         {
             string praxisFolder;
             string forms = NewForms(out praxisFolder);
@@ -246,6 +261,15 @@ namespace SignatureMessageServer.Tests
             Assert.Equal("Guten Tag Herr Mustermann ($GEBDATUM$), " + Praxis + "\n" + Inhalt.Replace("\r\n", "\n") + "\n/inhalt",
                 TXReplaceContainer.PrepareDocument_SimpleText("Guten Tag $ANREDE$ $NAME$ ($GEBDATUM$), $PRAXIS$\n/inhalt/\n/inhalt", forms, 0, ref praxis, true));
             Assert.Equal("", TXReplaceContainer.PrepareDocument_SimpleText("$NAME$", Path.Combine(forms, "fehlt"), 0, ref praxis, true));
+
+            // the thread method prepares the form named by the description token and hands back its text
+            File.WriteAllText(Path.Combine(forms, "Unterschrift.txt"), "Unterschrift von $VORNAME$ $NAME$");
+            TXReplaceContainer rc = new TXReplaceContainer();
+            rc.outer_formular_path = forms;
+            rc.outer_SignatureDescriptionToken = "Unterschrift.txt";
+            rc.outer_jalririaClass = praxis;
+            rc.ReplaceThreadMethod(rc);
+            Assert.Equal("Unterschrift von Max Mustermann", rc.outer_SignatureDescriptionToken);
             praxis.Close();
         }
     }
