@@ -137,7 +137,8 @@ namespace TXTextControl
 
         // ---- printing ----
 
-        /// <summary>Prints every page through the PrintDocument with a PrintPage handler added for this call only.</summary>
+        /// <summary>Prints every page through the PrintDocument with a PrintPage handler added for this call only; the pages'
+        /// Graphics are set up as GDI+ hands them out (see PageGraphics), for this handler and the project's.</summary>
         public void Print(PrintDocument printDocument)
         {
             var pages = Paginate();
@@ -147,9 +148,29 @@ namespace TXTextControl
                 if (next < pages.Count) RenderPage(e.Graphics, pages[next], pages.Count, new PointF(e.PageSettings.HardMarginX, e.PageSettings.HardMarginY));
                 e.HasMorePages = ++next < pages.Count;
             };
+            PrintController controller = printDocument.PrintController;
+            printDocument.PrintController = new PageGraphics(controller);
             printDocument.PrintPage += handler;
             try { printDocument.Print(); }
-            finally { printDocument.PrintPage -= handler; }
+            finally { printDocument.PrintPage -= handler; printDocument.PrintController = controller; }
+        }
+
+        /// <summary>On a printer's Graphics libgdiplus (Mono) places text in points whatever the page unit, while lines and
+        /// images follow the unit (1/100 inch, as on GDI+): in points scaled to 1/100 inch both land where GDI+ puts them.</summary>
+        private sealed class PageGraphics : PrintController
+        {
+            private readonly PrintController inner;
+            public PageGraphics(PrintController inner) { this.inner = inner; }
+            public override void OnStartPrint(PrintDocument document, PrintEventArgs e) { inner.OnStartPrint(document, e); }
+            public override void OnEndPage(PrintDocument document, PrintPageEventArgs e) { inner.OnEndPage(document, e); }
+            public override void OnEndPrint(PrintDocument document, PrintEventArgs e) { inner.OnEndPrint(document, e); }
+            public override Graphics OnStartPage(PrintDocument document, PrintPageEventArgs e)
+            {
+                Graphics g = inner.OnStartPage(document, e);
+                g.PageUnit = GraphicsUnit.Point;
+                g.ScaleTransform(0.72f, 0.72f);
+                return g;
+            }
         }
 
         /// <summary>Draws header, main text lines, footer and page-fixed images of a page, in points with fonts sized in world
@@ -163,6 +184,7 @@ namespace TXTextControl
             var fonts = new Dictionary<string, Font>();
             try
             {
+                g.ResetTransform();
                 g.PageUnit = GraphicsUnit.Point;
                 g.PageScale = 1;
                 g.TranslateTransform(-hardMargin.X * 0.72f, -hardMargin.Y * 0.72f);

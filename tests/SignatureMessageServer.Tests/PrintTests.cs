@@ -46,6 +46,7 @@ namespace SignatureMessageServer.Tests
         }
 
         [Theory]
+        [InlineData("1", true)]     // footer: at the page's bottom
         [InlineData("2", true)]     // text field where $DUPLIKAT$ stands
         [InlineData("3", false)]    // watermark: TXRLogo.png, no text
         public void DuplikatStandsWhereTheIniSays(string position, bool asText)
