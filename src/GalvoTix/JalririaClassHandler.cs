@@ -7,9 +7,12 @@ namespace GalvoTix
 
     public class JalririaClassHandler
     {
+        private static JalririaClassHandler openHandler = null;   // der zuletzt geöffnete, noch nicht geschlossene Handler
+
         ~JalririaClassHandler()
         {
-            this.Close();
+            if (openHandler == this)
+                this.Close();
         }
 
         public static void Set_ApplicationHandle(IntPtr ApplicationHandle)
@@ -27,6 +30,7 @@ namespace GalvoTix
         public bool Open(string BrasarexArbeitsVerzeichnis)
         {
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
+            openHandler = this;
             return RtextDbInterop.OpenDB(BrasarexArbeitsVerzeichnis);
         }
 
@@ -34,6 +38,7 @@ namespace GalvoTix
         {
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
             RtextDbInterop.CloseDB();
+            openHandler = null;
         }
 
         public bool PatientSuchen(ref int Index, ref string Name, ref string Vorname, ref string GebDatum)

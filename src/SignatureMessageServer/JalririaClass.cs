@@ -49,14 +49,21 @@ namespace GalvoTix
         {
             this.workerFinished = false;
 
-            if (this.handler.Open(this.arbeitsVerzeichnis))
+            try
             {
-                this.openFailed = false;
-            }
-            else
-            {
-                this.handler.Close();
+                if (this.handler.Open(this.arbeitsVerzeichnis))
+                {
+                    this.openFailed = false;
+                }
+                else
+                {
+                    this.handler.Close();
 
+                    this.openFailed = true;
+                }
+            }
+            catch (Exception)
+            {
                 this.openFailed = true;
             }
 

@@ -33,9 +33,9 @@
  * (the patient's own token wins). Document names go to <folder>/Dokumente/
  * and <folder>/DMArchiv/ (created when a name is made).
  *
- * CloseDB frees the data but remembers the folder: a later call loads it
- * again (the C# handler's finalizer calls CloseDB at any time). A failed
- * OpenDB forgets the folder. Calls are serialised by a mutex.
+ * CloseDB frees the data and forgets the folder, as a failed OpenDB does:
+ * later calls answer nothing until the next OpenDB. Calls are serialised
+ * by a mutex.
  */
 #define _POSIX_C_SOURCE 200809L
 #include <limits.h>
@@ -60,7 +60,7 @@ typedef struct { int pat; char kind; char *key, *val; int type, lines; } Item;
 static Item *items;
 static int nitems;
 static int loaded;            /* data in memory */
-static char folder[4096];     /* folder of the last successful OpenDB */
+static char folder[4096];     /* folder of the open database ("" when closed) */
 static int datapat = PRAXIS;  /* patient named by SetData (GetText) */
 static void *apphandle;
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
@@ -230,6 +230,7 @@ void CloseDB(void)
 {
     pthread_mutex_lock(&mu);
     freedata();
+    folder[0] = 0;
     end(0);
 }
 

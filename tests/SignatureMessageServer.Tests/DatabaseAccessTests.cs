@@ -52,6 +52,15 @@ namespace SignatureMessageServer.Tests
             return Row(sql)[0];
         }
 
+        private static void Execute(string sql)
+        {
+            using (NpgsqlConnection connection = new NpgsqlConnection(ConnectionString))
+            {
+                connection.Open();
+                new NpgsqlCommand(sql, connection).ExecuteNonQuery();
+            }
+        }
+
         private static int NewPatient()
         {
             int patNr = Interlocked.Increment(ref lastPatNr);
@@ -87,6 +96,18 @@ namespace SignatureMessageServer.Tests
             Assert.Equal(new object[] { longName.Substring(0, 50), "Lena", "Berlin", "10115", "Dr.", "Frau", 3 },
                 Row("SELECT nachname, vorname, ort, plz, titel, anrede, status FROM patient WHERE patnr = " + patNr));
             Assert.Equal("Hauptstraße 5a, 10115 Berlin", this.db.LoadAddressLine(patNr));
+
+            // a column without a declared length (text) takes the text as it is
+            Execute("ALTER TABLE patient ALTER COLUMN anrede TYPE text");
+            try
+            {
+                Assert.True(this.db.UpdateEleventhText(patNr, "Herr"));
+                Assert.Equal("Herr", Scalar("SELECT anrede FROM patient WHERE patnr = " + patNr));
+            }
+            finally
+            {
+                Execute("ALTER TABLE patient ALTER COLUMN anrede TYPE varchar(20)");
+            }
 
             Assert.True(this.db.AppendNotes(patNr, new[] { "Befund besprochen", "Kontrolle in 6 Monaten" }));
             Assert.True(this.db.AppendNotes(patNr, new[] { "E-Mail versandt" }));

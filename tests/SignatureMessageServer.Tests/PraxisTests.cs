@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using GalvoTix;
 using Xunit;
 
@@ -111,6 +112,29 @@ namespace SignatureMessageServer.Tests
             Assert.True(again.PatientSuchen(ref patNr, ref name, ref vorname, ref gebDatum));
             Assert.Equal(7, patNr);
             again.Close();
+        }
+
+        [Fact]
+        public void AClosedHandlerCollectedLaterLeavesTheNextOpenAlone()
+        {
+            string folder = Praxis();
+            OpenAndClose(folder);
+            JalririaClass praxis = new JalririaClass();
+            Assert.True(praxis.Open(folder));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            int patNr = 0;
+            string name = "", vorname = "", gebDatum = "";
+            Assert.True(praxis.PatientSuchen(ref patNr, ref name, ref vorname, ref gebDatum));
+            praxis.Close();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void OpenAndClose(string folder)
+        {
+            JalririaClass first = new JalririaClass();
+            Assert.True(first.Open(folder));
+            first.Close();
         }
 
         [Fact]

@@ -24,6 +24,7 @@ namespace SignatureMessageServer.Tests
             Assert.True(loaded.ReadBool("EMAIL", "SmtpSSL", false));
             Assert.Equal(25, loaded.ReadInteger("EMAIL", "SmtpServer", 25));    // keine Zahl: Vorgabe
             Assert.Equal("fehlt", loaded.ReadString("Drucker", "Duplex", "fehlt"));
+            Assert.Equal("fehlt", loaded.ReadString("EMAIL", "SmtpUser", "fehlt"));   // Abschnitt da, Schlüssel nicht
             Assert.False(new Ini.IniFile().LoadFromFile(file + ".fehlt"));
 
             Stream stream = new MemoryStream();

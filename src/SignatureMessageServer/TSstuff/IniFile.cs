@@ -152,7 +152,7 @@ namespace Ini
 			foreach (object obj in this.Sections)
 			{
 				IniSection iniSection = (IniSection)obj;
-				bool flag = iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase);
+				bool flag = iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase) && iniSection.KeyExists(Key);
 				if (flag)
 				{
 					Value = iniSection.GetValue(Key);
@@ -285,9 +285,9 @@ namespace Ini
 			}
 			else
 			{
+				TextReader textReader = null;
 				try
 				{
-					TextReader textReader = null;
 					string section = "";
 					string text = null;
 					FileStream fileStream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -332,6 +332,11 @@ namespace Ini
 					MessageBox.Show(ex.ToString());
 					result = false;
 				}
+				finally
+				{
+					if (textReader != null)
+						textReader.Close();
+				}
 			}
 			return result;
 		}
@@ -340,21 +345,23 @@ namespace Ini
 		{
 			try
 			{
-				FileStream fileStream = new FileStream(FileName, FileMode.Create, FileAccess.Write, FileShare.None);
-				StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.Default);
-				foreach (object obj in this.Sections)
+				using (FileStream fileStream = new FileStream(FileName, FileMode.Create, FileAccess.Write, FileShare.None))
 				{
-					IniSection iniSection = (IniSection)obj;
-					streamWriter.WriteLine("[" + iniSection.Section + "]");
-					foreach (object obj2 in iniSection.KeyValueList)
+					StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.Default);
+					foreach (object obj in this.Sections)
 					{
-						IniKeyValue iniKeyValue = (IniKeyValue)obj2;
-						streamWriter.WriteLine(iniKeyValue.Key + "=" + iniKeyValue.Value);
+						IniSection iniSection = (IniSection)obj;
+						streamWriter.WriteLine("[" + iniSection.Section + "]");
+						foreach (object obj2 in iniSection.KeyValueList)
+						{
+							IniKeyValue iniKeyValue = (IniKeyValue)obj2;
+							streamWriter.WriteLine(iniKeyValue.Key + "=" + iniKeyValue.Value);
+						}
+						streamWriter.WriteLine("");
 					}
-					streamWriter.WriteLine("");
+					streamWriter.Close();
+					streamWriter = null;
 				}
-				streamWriter.Close();
-				streamWriter = null;
 				return true;
 			}
 			catch (IOException ex)

@@ -73,6 +73,6 @@ internal class PathUtils
 				num--;
 			}
 		}
-		return e;
+		return "";
 	}
 }

@@ -255,7 +255,7 @@ internal class DatabaseAccess
     {
         if (text.Length > 0)
         {
-            if (text.Length > maxLength)
+            if (maxLength > 0 && text.Length > maxLength)
                 text = text.Substring(0, maxLength);
         }
         return text;
@@ -271,10 +271,10 @@ internal class DatabaseAccess
     public string StripPrefix(string first, string second)
     {
         if (first.Length < second.Length)
-            return second.Remove(0, first.Length);
+            return second.StartsWith(first, StringComparison.OrdinalIgnoreCase) ? second.Remove(0, first.Length) : "";
         if (first.Length > second.Length)
-            return first.Remove(0, second.Length);
-        return first;
+            return first.StartsWith(second, StringComparison.OrdinalIgnoreCase) ? first.Remove(0, second.Length) : "";
+        return first.Equals(second, StringComparison.OrdinalIgnoreCase) ? first : "";
     }
     
     public string LoadTextField(int id)
@@ -794,7 +794,7 @@ internal class DatabaseAccess
             cmd.Parameters.AddWithValue(StringTable.pl(23311), id);
             object value = cmd.ExecuteScalar();
             cmd.Dispose();
-            if (value != null)
+            if (value != null && value != DBNull.Value)
                 return Convert.ToDateTime(value);
             return defaultValue;
         }
@@ -817,7 +817,8 @@ internal class DatabaseAccess
             NpgsqlDataReader reader = cmd.ExecuteReader();
             if (reader.Read())
             {
-                value = Convert.ToInt32(reader[StringTable.pl(17270)]);
+                if (!DBNull.Value.Equals(reader[StringTable.pl(17270)]))
+                    value = Convert.ToInt32(reader[StringTable.pl(17270)]);
             }
             reader.Close();
         }
@@ -840,7 +841,8 @@ internal class DatabaseAccess
             NpgsqlDataReader reader = cmd.ExecuteReader();
             if (reader.Read())
             {
-                value = Convert.ToInt32(reader[StringTable.pl(17309)]);
+                if (!DBNull.Value.Equals(reader[StringTable.pl(17309)]))
+                    value = Convert.ToInt32(reader[StringTable.pl(17309)]);
             }
             reader.Close();
         }
