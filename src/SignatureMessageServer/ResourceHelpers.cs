@@ -10,14 +10,14 @@ internal static class ResourceHelpers
 {
     public static float TwipsToPixelX(ref TextControl textControl, int twips)
     {
-        Graphics graphics = textControl.CreateGraphics();
-        return (float)((double)twips * 0.0006944444444444445 * (double)graphics.DpiX);
+        using (Graphics graphics = textControl.CreateGraphics())
+            return (float)((double)twips * 0.0006944444444444445 * (double)graphics.DpiX);
     }
 
     public static float TwipsToPixelY(ref TextControl textControl, int twips)
     {
-        Graphics graphics = textControl.CreateGraphics();
-        return (float)((double)twips * 0.0006944444444444445 * (double)graphics.DpiY);
+        using (Graphics graphics = textControl.CreateGraphics())
+            return (float)((double)twips * 0.0006944444444444445 * (double)graphics.DpiY);
     }
 
     public static bool FileStartsWithMarker(string path)
@@ -50,15 +50,15 @@ internal static class ResourceHelpers
     public static Bitmap LoadBitmapResource(string name)
     {
         byte[] data = ReadEmbeddedBytes(StringTable.pl(26532) + name + StringTable.pl(26183));
-        Bitmap loadedBitmap;
+        Bitmap bitmap;
         using (MemoryStream memoryStream = new MemoryStream(data))
+        using (Bitmap loadedBitmap = new Bitmap(memoryStream))
         {
-            loadedBitmap = new Bitmap(memoryStream);
-        }
-        Bitmap bitmap = new Bitmap(loadedBitmap.Width, loadedBitmap.Height, PixelFormat.Format32bppArgb);
-        using (Graphics graphics = Graphics.FromImage(bitmap))
-        {
-            graphics.DrawImage(loadedBitmap, 0, 0);
+            bitmap = new Bitmap(loadedBitmap.Width, loadedBitmap.Height, PixelFormat.Format32bppArgb);
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            {
+                graphics.DrawImage(loadedBitmap, 0, 0);
+            }
         }
         return bitmap;
     }
@@ -66,8 +66,8 @@ internal static class ResourceHelpers
     public static string ReadEmbeddedText(string resourceName)
     {
         Assembly executingAssembly = Assembly.GetExecutingAssembly();
-        StreamReader streamReader = new StreamReader(executingAssembly.GetManifestResourceStream(resourceName));
-        return streamReader.ReadToEnd();
+        using (StreamReader streamReader = new StreamReader(executingAssembly.GetManifestResourceStream(resourceName)))
+            return streamReader.ReadToEnd();
     }
 
     public static byte[] ReadEmbeddedBytes(string resourceName)

@@ -107,8 +107,11 @@ namespace SignatureMessageServer
 
         private static int UnitToTWIPS(int value)
         {
-            float f = (float)(1440 / Graphics.FromHwnd((IntPtr)0).DpiX);
-            return (int)((float)value * f);
+            using (Graphics graphics = Graphics.FromHwnd((IntPtr)0))
+            {
+                float f = (float)(1440 / graphics.DpiX);
+                return (int)((float)value * f);
+            }
         }
 
 
@@ -171,6 +174,7 @@ namespace SignatureMessageServer
                 oGfx.DrawString(str, new Font("Arial", 90, FontStyle.Bold, GraphicsUnit.Pixel),
                     new SolidBrush(Color.FromArgb(64, Color.Black)),
                     oBmpStamp.GetBounds(ref GU), format);
+                format.Dispose();
             }
             return oBmpStamp;
         }
@@ -542,7 +546,7 @@ namespace SignatureMessageServer
                     {
                         foreach (TextFrame oTextFrame in oHeaderFooter.TextFrames)
                         {
-                            if (oTextFrame != null && (replaceTextParameters.SectionType == ReplaceSectionType.SectionComplete || replaceTextParameters.SectionType == ReplaceSectionType.SectionTextFrame))
+                            if (oTextFrame != null && (replaceTextParameters.SectionType == ReplaceSectionType.SectionComplete || replaceTextParameters.SectionType == ReplaceSectionType.SectionTextFrame || replaceTextParameters.SectionType == ReplaceSectionType.SectionHeaderFooter))
                             {
                                 int SearchStart = oTextFrame.Find(replaceTextParameters.findText, 0, FindOptions.NoMessageBox);
 
@@ -1573,6 +1577,8 @@ namespace SignatureMessageServer
                 localTextControl.PrepareDocument(outer_formular_path, 1, ref outer_jalririaClass, true);
                 localTextControl.serverTextControl.Save(out outer_SignatureDescriptionToken, StringStreamType.PlainText);
             }
+            localTextControl.serverTextControl.Dispose();
+            localTextControl.serverTextControl = null;
 
         }
 
@@ -1641,7 +1647,7 @@ namespace SignatureMessageServer
 
                 if (SearchStart != -1)
                 {
-                    string Temp = Text.Substring(Start, SearchStart - Start + 1);
+                    string Temp = Text.Substring(Start, SearchStart - Start + findText_end.Length);
 
                     bool add = false;
                     foreach (string s in list) if (s == Temp) { add = true; break; }
@@ -2108,6 +2114,7 @@ namespace SignatureMessageServer
             {
                 for (int i = 1; i <= AnzKopien; i++)
                 {
+                    printsteps = 0;   // jede Kopie beginnt mit dem Schacht der ersten Seite
                     serverTextControl.Print(DruckDokument);
 
                     if (AddDuplikat == true && i == 1) // Der 2. Satz ist immer das Duplikat
@@ -2212,6 +2219,8 @@ namespace SignatureMessageServer
                             int x2 = (e.PageBounds.Width - lBitmap.Width) / 2;
                             int y2 = (e.PageBounds.Height - lBitmap.Height) / 2;
                             e.Graphics.DrawImage(lBitmap, new Rectangle(e.PageBounds.X + x2, e.PageBounds.Y + y2, lBitmap.Width, lBitmap.Height));
+                            lBitmap.Dispose();
+                            Wef.Dispose();
                         }
                         else
                         {
@@ -2288,7 +2297,7 @@ namespace SignatureMessageServer
                 }
                 else
                 {
-                    MessageBox.Show(lastJob, "Erstellen der JobsPrintDebugFile.txt nicht möglich\nBitte Datei " + tempTrim + " manuell ausdrucken!",
+                    MessageBox.Show("Erstellen der JobsPrintDebugFile.txt nicht möglich\nBitte Datei " + tempTrim + " manuell ausdrucken!", lastJob,
                                                            MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }

@@ -110,7 +110,7 @@ namespace SignatureMessageServer
 				}
 				case ".tx98":
 				{
-					_TX.Load(FileName,StreamType.AdobePDF);
+					_TX.Load(FileName,StreamType.InternalUnicodeFormat);
 					return true;
 				}
 			}
@@ -181,7 +181,7 @@ namespace SignatureMessageServer
 				}
 				case ".tx98":
 				{
-					_TX.Save(FileName,StreamType.AdobePDFA);
+					_TX.Save(FileName,StreamType.InternalUnicodeFormat);
 					blnRetVal = true;
 					break;
 				}
@@ -218,7 +218,7 @@ namespace SignatureMessageServer
 					{
 						DruckerName = Ini.ReadString(section, "Drucker", "");
 						DruckerSchacht1 = Ini.ReadString(section, "DruckerSchacht", "");
-						DruckerSchacht2 = Ini.ReadString(section, "DruckerSchacht", "");
+						DruckerSchacht2 = Ini.ReadString(section, "DruckerSchacht2", DruckerSchacht1);
 						DruckerDuplex   = Ini.ReadBool(section, "DruckerDuplex", false);
 
 						if (DruckerName != "")

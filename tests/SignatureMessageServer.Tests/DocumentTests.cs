@@ -261,6 +261,10 @@ namespace SignatureMessageServer.Tests
             Assert.Equal("Guten Tag Herr Mustermann ($GEBDATUM$), " + Praxis + "\n" + Inhalt.Replace("\r\n", "\n") + "\n/inhalt",
                 TXReplaceContainer.PrepareDocument_SimpleText("Guten Tag $ANREDE$ $NAME$ ($GEBDATUM$), $PRAXIS$\n/inhalt/\n/inhalt", forms, 0, ref praxis, true));
             Assert.Equal("", TXReplaceContainer.PrepareDocument_SimpleText("$NAME$", Path.Combine(forms, "fehlt"), 0, ref praxis, true));
+            string brief = "<header>kopf.txt/>Brief";
+            List<string> tags = new List<string>();
+            Assert.Equal(1, TXReplaceContainer.FindText_SimpleText(ref brief, "<header>", "/>", ref tags));
+            Assert.Equal(new[] { "<header>kopf.txt/>" }, tags);
 
             // the thread method prepares the form named by the description token and hands back its text
             File.WriteAllText(Path.Combine(forms, "Unterschrift.txt"), "Unterschrift von $VORNAME$ $NAME$");

@@ -73,6 +73,11 @@ namespace SignatureMessageServer.Tests
                 // GetAlternativePrinterOptions cuts formular_path off only where the path has a '\': here the section is the full path
                 File.WriteAllText(ci, "[" + brief + "]\nDrucker=PDF\n");
                 Assert.Contains("Brief an Max Mustermann", Dokument(praxis, "Brief.txt", 1, 1).Single());
+                File.WriteAllText(ci, "[" + brief + "]\nDrucker=PDF\nDruckerSchacht=Oben\nDruckerSchacht2=Unten\n");
+                string drucker = "", schacht1 = "", schacht2 = "";
+                bool duplex = false;
+                Assert.True(TXHelperClass.GetAlternativePrinterOptions(Path.Combine(praxis, "Formulare"), brief, ref drucker, ref schacht1, ref schacht2, ref duplex));
+                Assert.Equal(new[] { "PDF", "Oben", "Unten" }, new[] { drucker, schacht1, schacht2 });
 
                 string optional = Path.Combine(praxis, "Formulare", "Optional.txt");
                 File.WriteAllText(ci, "[" + optional + "]\nDrucker=Fehlt\n");
