@@ -30,10 +30,11 @@ namespace SignatureMessageServer
             this.listBoxInfo.Items.Add(DateTime.Now.ToString("HH:mm:ss") + "  " + artText + ": " + Text);
         }
 
-        // absolut, damit Mono (MONO_IOMAP) den Windows-Pfaden des Programms in den Praxisordner folgen kann
+        // absolut, damit Mono (MONO_IOMAP) den Windows-Pfaden des Programms in den Praxisordner folgen kann;
+        // ohne Eintrag liegt die DMLocal.ini im Arbeitsverzeichnis
         private string DMLocalIni()
         {
-            return Path.GetFullPath(this.ini.ReadString("DM", "LocalIni", ""));
+            return Path.GetFullPath(this.ini.ReadString("DM", "LocalIni", "DMLocal.ini"));
         }
 
         private string PraxisPfad()
@@ -76,11 +77,13 @@ namespace SignatureMessageServer
 
         private void buttonDokument_Click(object sender, EventArgs e)
         {
-            OpenFileDialog dialog = new OpenFileDialog();
-            dialog.InitialDirectory = new AppConfig(PraxisPfad()).StorageRoot;
-            dialog.Filter = "Formulare|*.tx;*.docx;*.txt;*.rtf;*.pdf";
-            if (dialog.ShowDialog(this) == DialogResult.OK)
-                DokumentDrucken(dialog.FileName, (int)this.numericUpDownKopien.Value);
+            using (OpenFileDialog dialog = new OpenFileDialog())
+            {
+                dialog.InitialDirectory = new AppConfig(PraxisPfad()).StorageRoot;
+                dialog.Filter = "Formulare|*.tx;*.docx;*.txt;*.rtf;*.pdf";
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                    DokumentDrucken(dialog.FileName, (int)this.numericUpDownKopien.Value);
+            }
         }
 
         public bool DokumentDrucken(string FileName, int Kopien)

@@ -252,7 +252,7 @@ namespace SignatureMessageServer
 
                                 Application.DoEvents();
                                 System.Threading.Thread.Sleep(1500);
-                                formInformation.Hide();
+                                formInformation.Close();
                                
 
                             }
