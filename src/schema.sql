@@ -1,5 +1,5 @@
 -- Patient records of SignatureMessageServer (PostgreSQL).
--- The statements of DatabaseAccess (src/norriza/SignatureMessageServer/apsDB.cs) are kept in
+-- The statements of DatabaseAccess (src/SignatureMessageServer/DatabaseAccess.cs) are kept in
 -- StringTable (src/SignatureMessageServer/StringTable.cs); these are the tables they use.
 -- Texts that DatabaseAccess cuts to their declared length (LookupId) are varchar(n).
 

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-// Texts of the program by number: SQL of DatabaseAccess (apsDB.cs), its parameter and
+// Texts of the program by number: SQL of DatabaseAccess (DatabaseAccess.cs), its parameter and
 // column names, message captions, the connection string pieces and a few resource names.
 // The tables and columns named here are those of src/schema.sql.
 //

@@ -1,7 +1,7 @@
 /*
  * rtext_db.c - stand-in for rtext_db.dll, the native data library of the
  * practice software, as declared in RtextDbInterop
- * (src/SignatureMessageServerService/Release/ServerControl.Designer.cs) and
+ * (src/SignatureMessageServer/RtextDbInterop.cs) and
  * called by GalvoTix.JalririaClassHandler. Built as librtext_db.so; the exe's
  * config maps "rtext_db.dll" to it. Strings are UTF-8; BOOL results are int 0/1.
  *
