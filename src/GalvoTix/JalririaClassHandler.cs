@@ -46,13 +46,13 @@ namespace GalvoTix
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
             StringBuilder name = new StringBuilder(0x400);
             StringBuilder vorname = new StringBuilder(0x400);
-            StringBuilder strDateTime = new StringBuilder(0x400);
-            StringBuilder GebDatum1 = strDateTime.Insert(0, StringTable.pl(26117));
-            if (RtextDbInterop.PatSuchen(ref Index, name, vorname, strDateTime))
+            StringBuilder gebDatum = new StringBuilder(0x400);
+            gebDatum.Insert(0, StringTable.pl(26117));
+            if (RtextDbInterop.PatSuchen(ref Index, name, vorname, gebDatum))
             {
                 Name = name.ToString();
                 Vorname = vorname.ToString();
-                GebDatum = strDateTime.ToString();
+                GebDatum = gebDatum.ToString();
                 return true;
             }
             return false;
@@ -70,10 +70,10 @@ namespace GalvoTix
             bool flag = false;
             try
             {
-                StringBuilder strDateTime = new StringBuilder(600000);
+                StringBuilder text = new StringBuilder(600000);
 
-                RtextDbInterop.GetText(Token, strDateTime, ref TextType);
-                Text = strDateTime.ToString();
+                RtextDbInterop.GetText(Token, text, ref TextType);
+                Text = text.ToString();
                 flag = true;
             }
             catch (Exception exception)
@@ -89,13 +89,12 @@ namespace GalvoTix
             bool flag = false;
             try
             {
-                StringBuilder strDateTime = new StringBuilder(0xf4240);
-                StringBuilder objA = strDateTime;
-                System.Threading.Monitor.Enter(objA);
+                StringBuilder textBlock = new StringBuilder(1000000);
+                System.Threading.Monitor.Enter(textBlock);
 
-                RtextDbInterop.GetTextBlock(TokenBlock, strDateTime);
-                System.Threading.Monitor.Exit(strDateTime);
-                TextBlock = strDateTime.ToString();
+                RtextDbInterop.GetTextBlock(TokenBlock, textBlock);
+                System.Threading.Monitor.Exit(textBlock);
+                TextBlock = textBlock.ToString();
                 flag = true;
             }
             catch (Exception exception)
@@ -108,12 +107,12 @@ namespace GalvoTix
         public bool Brasarex_Create_DocName(int PatIndex, string SourceName, ref string DestinationName, ref string Kartei_Eintrag)
         {
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
-            StringBuilder strDateTime1 = new StringBuilder(60000);
-            StringBuilder strDateTime2 = new StringBuilder(60000);
+            StringBuilder destinationName = new StringBuilder(60000);
+            StringBuilder karteiEintrag = new StringBuilder(60000);
 
-            bool flag = RtextDbInterop.Create_Brasarex_DocName(PatIndex, SourceName, strDateTime1, strDateTime2);
-            DestinationName = strDateTime1.ToString();
-            Kartei_Eintrag = strDateTime2.ToString();
+            bool flag = RtextDbInterop.Create_Brasarex_DocName(PatIndex, SourceName, destinationName, karteiEintrag);
+            DestinationName = destinationName.ToString();
+            Kartei_Eintrag = karteiEintrag.ToString();
             return flag;
         }
 
@@ -121,13 +120,13 @@ namespace GalvoTix
         {
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
 
-            StringBuilder strDateTime1 = new StringBuilder(60000);
-            StringBuilder strDateTime2 = new StringBuilder(60000);
-            bool flag = RtextDbInterop.Create_DMArchiv_DocName(PatIndex, SourceName, strDateTime1, strDateTime2, UseForDMArchiv);
+            StringBuilder destinationName = new StringBuilder(60000);
+            StringBuilder karteiEintrag = new StringBuilder(60000);
+            bool flag = RtextDbInterop.Create_DMArchiv_DocName(PatIndex, SourceName, destinationName, karteiEintrag, UseForDMArchiv);
 
-            DestinationName = strDateTime1.ToString();
+            DestinationName = destinationName.ToString();
 
-            Kartei_Eintrag = strDateTime2.ToString();
+            Kartei_Eintrag = karteiEintrag.ToString();
 
             return flag;
         }
@@ -141,49 +140,48 @@ namespace GalvoTix
         public string EmailAdresseFromPatient(int PatIndex)
         {
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
-            StringBuilder strDateTime = new StringBuilder(60000);
-            RtextDbInterop.GetEmailAddresse(PatIndex, strDateTime);
-            string s = strDateTime.ToString();
-            return s;
+            StringBuilder emailAdresse = new StringBuilder(60000);
+            RtextDbInterop.GetEmailAddresse(PatIndex, emailAdresse);
+            return emailAdresse.ToString();
         }
 
         public bool GetPatientData(int PatIndex, ref string PatName, ref string PatVorname, ref string PatDatum)
         {
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
-            StringBuilder strDateTime1 = new StringBuilder(60000);
-            StringBuilder strDateTime2 = new StringBuilder(60000);
-            StringBuilder strDateTime3 = new StringBuilder(60000);
-            bool flag = RtextDbInterop.GetPatient(PatIndex, strDateTime1, strDateTime2, strDateTime3);
+            StringBuilder patName = new StringBuilder(60000);
+            StringBuilder patVorname = new StringBuilder(60000);
+            StringBuilder patDatum = new StringBuilder(60000);
+            bool flag = RtextDbInterop.GetPatient(PatIndex, patName, patVorname, patDatum);
 
-            PatName = strDateTime1.ToString();
-            PatVorname = strDateTime2.ToString();
+            PatName = patName.ToString();
+            PatVorname = patVorname.ToString();
 
-            PatDatum = strDateTime3.ToString();
+            PatDatum = patDatum.ToString();
             return flag;
         }
 
         public string DruckerName()
         {
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
-            StringBuilder strDateTime = new StringBuilder(60000);
-            RtextDbInterop.GetDruckerName(strDateTime);
-            return strDateTime.ToString();
+            StringBuilder druckerName = new StringBuilder(60000);
+            RtextDbInterop.GetDruckerName(druckerName);
+            return druckerName.ToString();
         }
 
         public string DruckerSchacht1()
         {
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
-            StringBuilder strDateTime = new StringBuilder(60000);
-            RtextDbInterop.GetDruckerSchacht1(strDateTime);
-            return strDateTime.ToString();
+            StringBuilder schachtName = new StringBuilder(60000);
+            RtextDbInterop.GetDruckerSchacht1(schachtName);
+            return schachtName.ToString();
         }
 
         public string DruckerSchacht2()
         {
             new UIPermission(UIPermissionWindow.AllWindows).Demand();
-            StringBuilder strDateTime = new StringBuilder(60000);
-            RtextDbInterop.GetDruckerSchacht2(strDateTime);
-            return strDateTime.ToString();
+            StringBuilder schachtName = new StringBuilder(60000);
+            RtextDbInterop.GetDruckerSchacht2(schachtName);
+            return schachtName.ToString();
         }
 
         public bool DruckerDuplex()

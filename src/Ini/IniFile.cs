@@ -30,11 +30,9 @@ namespace Ini
 
 		public void Set(string Key, string Value)
 		{
-			foreach (object obj in this.KeyValueList)
+			foreach (IniKeyValue iniKeyValue in this.KeyValueList)
 			{
-				IniKeyValue iniKeyValue = (IniKeyValue)obj;
-				bool flag = iniKeyValue.Key.Equals(Key, StringComparison.CurrentCultureIgnoreCase);
-				if (flag)
+				if (iniKeyValue.Key.Equals(Key, StringComparison.CurrentCultureIgnoreCase))
 				{
 					iniKeyValue.Value = Value;
 					return;
@@ -45,11 +43,9 @@ namespace Ini
 
 		public string GetValue(string Key)
 		{
-			foreach (object obj in this.KeyValueList)
+			foreach (IniKeyValue iniKeyValue in this.KeyValueList)
 			{
-				IniKeyValue iniKeyValue = (IniKeyValue)obj;
-				bool flag = iniKeyValue.Key.Equals(Key, StringComparison.CurrentCultureIgnoreCase);
-				if (flag)
+				if (iniKeyValue.Key.Equals(Key, StringComparison.CurrentCultureIgnoreCase))
 				{
 					return iniKeyValue.Value;
 				}
@@ -59,11 +55,9 @@ namespace Ini
 
 		public bool KeyExists(string Key)
 		{
-			foreach (object obj in this.KeyValueList)
+			foreach (IniKeyValue iniKeyValue in this.KeyValueList)
 			{
-				IniKeyValue iniKeyValue = (IniKeyValue)obj;
-				bool flag = iniKeyValue.Key.Equals(Key, StringComparison.CurrentCultureIgnoreCase);
-				if (flag)
+				if (iniKeyValue.Key.Equals(Key, StringComparison.CurrentCultureIgnoreCase))
 				{
 					return true;
 				}
@@ -73,11 +67,9 @@ namespace Ini
 
 		public bool RemoveKey(string Key)
 		{
-			foreach (object obj in this.KeyValueList)
+			foreach (IniKeyValue iniKeyValue in this.KeyValueList)
 			{
-				IniKeyValue iniKeyValue = (IniKeyValue)obj;
-				bool flag = iniKeyValue.Key.Equals(Key, StringComparison.CurrentCultureIgnoreCase);
-				if (flag)
+				if (iniKeyValue.Key.Equals(Key, StringComparison.CurrentCultureIgnoreCase))
 				{
 					this.KeyValueList.Remove(iniKeyValue);
 					return true;
@@ -94,9 +86,8 @@ namespace Ini
 		public void ReadKeys(ref List<string> Keys)
 		{
 			Keys.Clear();
-			foreach (object obj in this.KeyValueList)
+			foreach (IniKeyValue iniKeyValue in this.KeyValueList)
 			{
-				IniKeyValue iniKeyValue = (IniKeyValue)obj;
 				Keys.Add(iniKeyValue.Key);
 			}
 		}
@@ -104,9 +95,8 @@ namespace Ini
 		public void ReadValues(ref List<string> Values)
 		{
 			Values.Clear();
-			foreach (object obj in this.KeyValueList)
+			foreach (IniKeyValue iniKeyValue in this.KeyValueList)
 			{
-				IniKeyValue iniKeyValue = (IniKeyValue)obj;
 				Values.Add(iniKeyValue.Value);
 			}
 		}
@@ -132,28 +122,24 @@ namespace Ini
 
 		private void NewSection(string Section, string Key, string Value)
 		{
-			foreach (object obj in this.Sections)
+			foreach (IniSection iniSection in this.Sections)
 			{
-				IniSection iniSection = (IniSection)obj;
-				bool flag = iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase);
-				if (flag)
+				if (iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase))
 				{
 					iniSection.Set(Key, Value);
 					return;
 				}
 			}
-			IniSection iniSection2 = new IniSection(Section);
-			iniSection2.Set(Key, Value);
-			this.Sections.Add(iniSection2);
+			IniSection newSection = new IniSection(Section);
+			newSection.Set(Key, Value);
+			this.Sections.Add(newSection);
 		}
 
 		private bool ReadValue(string Section, string Key, ref string Value)
 		{
-			foreach (object obj in this.Sections)
+			foreach (IniSection iniSection in this.Sections)
 			{
-				IniSection iniSection = (IniSection)obj;
-				bool flag = iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase) && iniSection.KeyExists(Key);
-				if (flag)
+				if (iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase) && iniSection.KeyExists(Key))
 				{
 					Value = iniSection.GetValue(Key);
 					return true;
@@ -164,30 +150,26 @@ namespace Ini
 
 		private string[] IntReadSections()
 		{
-			string[] array = new string[this.Sections.Count];
-			string[] array2 = array;
-			int num = 0;
-			foreach (object obj in this.Sections)
+			string[] sections = new string[this.Sections.Count];
+			int index = 0;
+			foreach (IniSection iniSection in this.Sections)
 			{
-				IniSection iniSection = (IniSection)obj;
-				array2[num++] = iniSection.Section;
+				sections[index++] = iniSection.Section;
 			}
-			return array2;
+			return sections;
 		}
 
 		public bool EraseSection(string SectionName)
 		{
-			int num = 0;
-			while (num < this.Sections.Count)
+			int index = 0;
+			while (index < this.Sections.Count)
 			{
-				bool flag = ((IniSection)this.Sections[num]).Section.Equals(SectionName, StringComparison.CurrentCultureIgnoreCase);
-				bool flag2 = flag;
-				if (flag2)
+				if (((IniSection)this.Sections[index]).Section.Equals(SectionName, StringComparison.CurrentCultureIgnoreCase))
 				{
-					this.Sections.RemoveAt(num);
+					this.Sections.RemoveAt(index);
 					return true;
 				}
-				num++;
+				index++;
 			}
 			return false;
 		}
@@ -195,9 +177,8 @@ namespace Ini
 		public void ReadSections(ref List<string> Sections)
 		{
 			Sections.Clear();
-			foreach (object obj in this.Sections)
+			foreach (IniSection iniSection in this.Sections)
 			{
-				IniSection iniSection = (IniSection)obj;
 				Sections.Add(iniSection.Section);
 			}
 		}
@@ -205,11 +186,9 @@ namespace Ini
 		public bool ReadKeys(string Section, ref List<string> Keys)
 		{
 			Keys.Clear();
-			foreach (object obj in this.Sections)
+			foreach (IniSection iniSection in this.Sections)
 			{
-				IniSection iniSection = (IniSection)obj;
-				bool flag = iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase);
-				if (flag)
+				if (iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase))
 				{
 					iniSection.ReadKeys(ref Keys);
 					return true;
@@ -228,11 +207,9 @@ namespace Ini
 		public bool ReadValues(string Section, ref List<string> Values)
 		{
 			Values.Clear();
-			foreach (object obj in this.Sections)
+			foreach (IniSection iniSection in this.Sections)
 			{
-				IniSection iniSection = (IniSection)obj;
-				bool flag = iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase);
-				if (flag)
+				if (iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase))
 				{
 					iniSection.ReadValues(ref Values);
 					return true;
@@ -243,11 +220,9 @@ namespace Ini
 
 		public bool KeyExists(string Section, string Key)
 		{
-			foreach (object obj in this.Sections)
+			foreach (IniSection iniSection in this.Sections)
 			{
-				IniSection iniSection = (IniSection)obj;
-				bool flag = iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase);
-				if (flag)
+				if (iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase))
 				{
 					return iniSection.KeyExists(Key);
 				}
@@ -257,11 +232,9 @@ namespace Ini
 
 		public bool RemoveKey(string Section, string Key)
 		{
-			foreach (object obj in this.Sections)
+			foreach (IniSection iniSection in this.Sections)
 			{
-				IniSection iniSection = (IniSection)obj;
-				bool flag = iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase);
-				if (flag)
+				if (iniSection.Section.Equals(Section, StringComparison.CurrentCultureIgnoreCase))
 				{
 					return iniSection.RemoveKey(Key);
 				}
@@ -276,10 +249,8 @@ namespace Ini
 
 		public bool LoadFromFile(string FileName)
 		{
-			bool flag = !File.Exists(FileName);
-			bool flag2 = flag;
 			bool result;
-			if (flag2)
+			if (!File.Exists(FileName))
 			{
 				result = false;
 			}
@@ -296,27 +267,23 @@ namespace Ini
 					do
 					{
 						text = textReader.ReadLine();
-						bool flag3 = text != null;
-						if (flag3)
+						if (text != null)
 						{
 							text = text.Trim();
-							bool flag4 = text.Length > 0;
-							if (flag4)
+							if (text.Length > 0)
 							{
-								bool flag5 = text[0] == '[' && text[text.Length - 1] == ']';
-								if (flag5)
+								if (text[0] == '[' && text[text.Length - 1] == ']')
 								{
 									section = text.Substring(1, text.Length - 2).Trim();
 								}
 								else
 								{
-									int num = text.IndexOf('=');
-									bool flag6 = num > 0;
-									if (flag6)
+									int separator = text.IndexOf('=');
+									if (separator > 0)
 									{
-										string text2 = text.Substring(0, num);
-										string text3 = text.Substring(num + 1, text.Length - num - 1);
-										this.NewSection(section, text2, text3);
+										string key = text.Substring(0, separator);
+										string value = text.Substring(separator + 1, text.Length - separator - 1);
+										this.NewSection(section, key, value);
 									}
 								}
 							}
@@ -348,13 +315,11 @@ namespace Ini
 				using (FileStream fileStream = new FileStream(FileName, FileMode.Create, FileAccess.Write, FileShare.None))
 				{
 					StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.Default);
-					foreach (object obj in this.Sections)
+					foreach (IniSection iniSection in this.Sections)
 					{
-						IniSection iniSection = (IniSection)obj;
 						streamWriter.WriteLine("[" + iniSection.Section + "]");
-						foreach (object obj2 in iniSection.KeyValueList)
+						foreach (IniKeyValue iniKeyValue in iniSection.KeyValueList)
 						{
-							IniKeyValue iniKeyValue = (IniKeyValue)obj2;
 							streamWriter.WriteLine(iniKeyValue.Key + "=" + iniKeyValue.Value);
 						}
 						streamWriter.WriteLine("");
@@ -373,17 +338,14 @@ namespace Ini
 
 		public bool LoadFromStream(ref Stream stream)
 		{
-			bool flag = stream == null;
-			bool flag2 = flag;
 			bool result;
-			if (flag2)
+			if (stream == null)
 			{
 				result = false;
 			}
 			else
 			{
-				bool flag3 = stream != null;
-				if (flag3)
+				if (stream != null)
 				{
 					stream.Position = 0L;
 				}
@@ -397,27 +359,23 @@ namespace Ini
 					do
 					{
 						text = textReader.ReadLine();
-						bool flag4 = text != null;
-						if (flag4)
+						if (text != null)
 						{
 							text = text.Trim();
-							bool flag5 = text.Length > 0;
-							if (flag5)
+							if (text.Length > 0)
 							{
-								bool flag6 = text[0] == '[' && text[text.Length - 1] == ']';
-								if (flag6)
+								if (text[0] == '[' && text[text.Length - 1] == ']')
 								{
 									section = text.Substring(1, text.Length - 2).Trim();
 								}
 								else
 								{
-									int num = text.IndexOf('=');
-									bool flag7 = num > 0;
-									if (flag7)
+									int separator = text.IndexOf('=');
+									if (separator > 0)
 									{
-										string text2 = text.Substring(0, num);
-										string text3 = text.Substring(num + 1, text.Length - num - 1);
-										this.NewSection(section, text2, text3);
+										string key = text.Substring(0, separator);
+										string value = text.Substring(separator + 1, text.Length - separator - 1);
+										this.NewSection(section, key, value);
 									}
 								}
 							}
@@ -439,10 +397,8 @@ namespace Ini
 
 		public bool SaveToStream(ref Stream stream)
 		{
-			bool flag = stream == null;
-			bool flag2 = flag;
 			bool result;
-			if (flag2)
+			if (stream == null)
 			{
 				result = false;
 			}
@@ -451,26 +407,19 @@ namespace Ini
 				try
 				{
 					StreamWriter streamWriter = new StreamWriter(stream, Encoding.UTF8);
-					for (;;)
+					foreach (IniSection iniSection in this.Sections)
 					{
-						foreach (object obj in this.Sections)
+						streamWriter.WriteLine("[" + iniSection.Section + "]");
+						foreach (IniKeyValue iniKeyValue in iniSection.KeyValueList)
 						{
-							IniSection iniSection = (IniSection)obj;
-							streamWriter.WriteLine("[" + iniSection.Section + "]");
-							foreach (object obj2 in iniSection.KeyValueList)
-							{
-								IniKeyValue iniKeyValue = (IniKeyValue)obj2;
-								streamWriter.WriteLine(iniKeyValue.Key + "=" + iniKeyValue.Value);
-							}
-							streamWriter.WriteLine("");
+							streamWriter.WriteLine(iniKeyValue.Key + "=" + iniKeyValue.Value);
 						}
-						streamWriter.Flush();
-						bool flag3 = stream != null;
-						if (flag3)
-						{
-							stream.Position = 0L;
-						}
-						break;
+						streamWriter.WriteLine("");
+					}
+					streamWriter.Flush();
+					if (stream != null)
+					{
+						stream.Position = 0L;
 					}
 					result = true;
 				}
@@ -497,15 +446,13 @@ namespace Ini
 		public int ReadInteger(string Section, string Key, int DefaultValue)
 		{
 			string text = "";
-			bool flag = this.ReadValue(Section, Key, ref text);
-			bool flag2 = flag;
+			bool found = this.ReadValue(Section, Key, ref text);
 			int result;
-			if (flag2)
+			if (found)
 			{
 				try
 				{
-					int num = Convert.ToInt32(text);
-					result = num;
+					result = Convert.ToInt32(text);
 				}
 				catch
 				{
@@ -527,15 +474,13 @@ namespace Ini
 		public bool ReadBool(string Section, string Key, bool DefaultValue)
 		{
 			string text = "";
-			bool flag = this.ReadValue(Section, Key, ref text);
-			bool flag2 = flag;
+			bool found = this.ReadValue(Section, Key, ref text);
 			bool result;
-			if (flag2)
+			if (found)
 			{
 				try
 				{
-					int num = Convert.ToInt32(text);
-					result = num != 0;
+					result = Convert.ToInt32(text) != 0;
 				}
 				catch
 				{
@@ -551,8 +496,7 @@ namespace Ini
 
 		public void WriteBool(string Section, string Key, bool Value)
 		{
-			int num = Convert.ToInt32(Value);
-			this.NewSection(Section, Key, num.ToString());
+			this.NewSection(Section, Key, Convert.ToInt32(Value).ToString());
 		}
 
 		public string[] GetSections()
@@ -562,18 +506,12 @@ namespace Ini
 
 		public bool SectionExists(string Section)
 		{
-			string[] sections = this.GetSections();
-			string[] array = sections;
-			int num = 0;
-			while (num < array.Length)
+			foreach (string section in this.GetSections())
 			{
-				bool flag = array[num].Equals(Section, StringComparison.CurrentCultureIgnoreCase);
-				bool flag2 = flag;
-				if (flag2)
+				if (section.Equals(Section, StringComparison.CurrentCultureIgnoreCase))
 				{
 					return true;
 				}
-				num++;
 			}
 			return false;
 		}
@@ -613,36 +551,22 @@ namespace Ini
 		{
 			try
 			{
-				string[] array = iniFile.GetSections();
-				string[] array2 = array;
-				int num = 0;
-				while (num < array2.Length)
+				foreach (string section in iniFile.GetSections())
 				{
-					string text = array2[num];
-					string[] array3 = iniFile.ReadKeys(text);
-					string[] array4 = array3;
-					int num2 = 0;
-					while (num2 < array4.Length)
+					foreach (string key in iniFile.ReadKeys(section))
 					{
-						string text2 = array4[num2];
-						bool flag = Overwrite;
-						bool flag2 = flag;
-						if (flag2)
+						if (Overwrite)
 						{
-							this.WriteString(text, text2, iniFile.ReadString(text, text2, ""));
+							this.WriteString(section, key, iniFile.ReadString(section, key, ""));
 						}
 						else
 						{
-							bool flag3 = !this.KeyExists(text, text2);
-							bool flag4 = flag3;
-							if (flag4)
+							if (!this.KeyExists(section, key))
 							{
-								this.WriteString(text, text2, iniFile.ReadString(text, text2, ""));
+								this.WriteString(section, key, iniFile.ReadString(section, key, ""));
 							}
 						}
-						num2++;
 					}
-					num++;
 				}
 			}
 			catch (Exception ex)

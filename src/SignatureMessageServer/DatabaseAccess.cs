@@ -42,7 +42,7 @@ internal class DatabaseAccess
     {
         if (id<=0)
         {
-            DialogResult result = MessageBox.Show(StringTable.pl(22960) + id.ToString() + StringTable.pl(22617), StringTable.pl(22558), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(StringTable.pl(22960) + id.ToString() + StringTable.pl(22617), StringTable.pl(22558), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;
         }
         string existingText = "";
@@ -97,7 +97,7 @@ internal class DatabaseAccess
     {
         if (patientNumber <= 0)
         {
-            DialogResult result = MessageBox.Show(StringTable.pl(22960) + patientNumber.ToString() + StringTable.pl(23335), StringTable.pl(23541), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(StringTable.pl(22960) + patientNumber.ToString() + StringTable.pl(23335), StringTable.pl(23541), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;
         }
         int nextId = 0;

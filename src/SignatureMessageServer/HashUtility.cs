@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 internal sealed class HashUtility
 {
     internal static uint Fnv1aHash(string text)

@@ -11,13 +11,13 @@ internal static class ResourceHelpers
     public static float TwipsToPixelX(ref TextControl textControl, int twips)
     {
         using (Graphics graphics = textControl.CreateGraphics())
-            return (float)((double)twips * 0.0006944444444444445 * (double)graphics.DpiX);
+            return (float)(twips * 0.0006944444444444445 * graphics.DpiX);
     }
 
     public static float TwipsToPixelY(ref TextControl textControl, int twips)
     {
         using (Graphics graphics = textControl.CreateGraphics())
-            return (float)((double)twips * 0.0006944444444444445 * (double)graphics.DpiY);
+            return (float)(twips * 0.0006944444444444445 * graphics.DpiY);
     }
 
     public static bool FileStartsWithMarker(string path)
@@ -32,15 +32,14 @@ internal static class ResourceHelpers
 
     public static bool IsWithinTolerance(int x, int y, int compareX, int compareY, bool swapCoordinates)
     {
-        bool flag = swapCoordinates;
-        if (flag)
+        if (swapCoordinates)
         {
-            int num = x;
+            int swap = x;
             x = y;
-            y = num;
+            y = swap;
         }
-        int num2 = 2;
-        if (x - num2 <= compareX && x + num2 >= compareX && y - num2 <= compareY && y + num2 >= compareY)
+        int tolerance = 2;
+        if (x - tolerance <= compareX && x + tolerance >= compareX && y - tolerance <= compareY && y + tolerance >= compareY)
         {
             return true;
         }
@@ -72,8 +71,7 @@ internal static class ResourceHelpers
 
     public static byte[] ReadEmbeddedBytes(string resourceName)
     {
-        byte[] array = new byte[4096];
-        byte[] array2 = array;
+        byte[] buffer = new byte[4096];
         Assembly executingAssembly = Assembly.GetExecutingAssembly();
         try
         {
@@ -81,15 +79,15 @@ internal static class ResourceHelpers
             {
                 using (BinaryReader binaryReader = new BinaryReader(executingAssembly.GetManifestResourceStream(resourceName)))
                 {
-                    int num;
+                    int read;
                     while (true)
                     {
-                        num = binaryReader.Read(array2, 0, array2.Length);
-                        if (num <= 0)
+                        read = binaryReader.Read(buffer, 0, buffer.Length);
+                        if (read <= 0)
                         {
                             return memoryStream.ToArray();
                         }
-                        memoryStream.Write(array2, 0, num);
+                        memoryStream.Write(buffer, 0, read);
                     }
                 }
             }

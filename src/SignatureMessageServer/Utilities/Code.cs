@@ -15,69 +15,67 @@ namespace DBExtensions
 
 		public static long EncryptPatientNumber(int patnr)
 		{
-			uint num = (uint)patnr;
-			uint[] array = (uint[])Code.KeySeed.Clone();
-			uint[] array2 = new uint[]
+			uint number = (uint)patnr;
+			uint[] key = (uint[])Code.KeySeed.Clone();
+			uint[] block = new uint[]
 			{
-				num,
-				num * 113U
+				number,
+				number * 113U
 			};
 			for (int i = 0; i < 4; i++)
 			{
-				array[i] = (array[i] << 7 ^ 2125185601U);
+				key[i] = (key[i] << 7 ^ 2125185601U);
 			}
-			Code.EncryptBlock(array2, array);
-			long result = (long)((ulong)array2[1] << 32 | (ulong)array2[0]);
-			return result;
+			Code.EncryptBlock(block, key);
+			return (long)((ulong)block[1] << 32 | block[0]);
 		}
 
 		public static int DecryptPatientNumber(long patnr64)
 		{
-			uint[] array = (uint[])Code.KeySeed.Clone();
-			uint[] array2 = new uint[2];
+			uint[] key = (uint[])Code.KeySeed.Clone();
+			uint[] block = new uint[2];
 			for (int i = 0; i < 4; i++)
 			{
-				array[i] = (array[i] << 7 ^ 2125185601U);
+				key[i] = (key[i] << 7 ^ 2125185601U);
 			}
-			long num = patnr64;
-			array2[0] = (uint)(num & 4294967295L);
-			array2[1] = (uint)(num >> 32 & 4294967295L);
-			Code.DecryptBlock(array2, array);
-			return (int)array2[0];
+			block[0] = (uint)(patnr64 & 4294967295L);
+			block[1] = (uint)(patnr64 >> 32 & 4294967295L);
+			Code.DecryptBlock(block, key);
+			return (int)block[0];
 		}
 
 		private static void EncryptBlock(uint[] v, uint[] k)
 		{
-			uint num = 2654435769U;
-			int num2 = 37;
-			uint num3 = v[0];
-			uint num4 = v[1];
-			uint num5 = 0U;
-			for (int i = 0; i < num2; i++)
+			uint delta = 2654435769U;
+			int rounds = 37;
+			uint v0 = v[0];
+			uint v1 = v[1];
+			uint sum = 0U;
+			for (int i = 0; i < rounds; i++)
 			{
-				num3 += (num4 << 4 ^ num4 >> 5) + num4 ^ num5 + k[(int)num5 & 3];
-				num5 += num;
-				num4 += (num3 << 4 ^ num3 >> 5) + num3 ^ num5 + k[(int)(num5 >> 11 & 3U)];
+				v0 += (v1 << 4 ^ v1 >> 5) + v1 ^ sum + k[(int)sum & 3];
+				sum += delta;
+				v1 += (v0 << 4 ^ v0 >> 5) + v0 ^ sum + k[(int)(sum >> 11 & 3U)];
 			}
-			v[0] = num3;
-			v[1] = num4;
+			v[0] = v0;
+			v[1] = v1;
 		}
 
 		private static void DecryptBlock(uint[] v, uint[] k)
 		{
-			uint num = 2654435769U;
-			int num2 = 37;
-			uint num3 = v[0];
-			uint num4 = v[1];
-			uint num5 = num * (uint)num2;
-			for (int i = 0; i < num2; i++)
+			uint delta = 2654435769U;
+			int rounds = 37;
+			uint v0 = v[0];
+			uint v1 = v[1];
+			uint sum = delta * (uint)rounds;
+			for (int i = 0; i < rounds; i++)
 			{
-				num4 -= (num3 << 4 ^ num3 >> 5) + num3 ^ num5 + k[(int)(num5 >> 11 & 3U)];
-				num5 -= num;
-				num3 -= (num4 << 4 ^ num4 >> 5) + num4 ^ num5 + k[(int)num5 & 3];
+				v1 -= (v0 << 4 ^ v0 >> 5) + v0 ^ sum + k[(int)(sum >> 11 & 3U)];
+				sum -= delta;
+				v0 -= (v1 << 4 ^ v1 >> 5) + v1 ^ sum + k[(int)sum & 3];
 			}
-			v[0] = num3;
-			v[1] = num4;
+			v[0] = v0;
+			v[1] = v1;
 		}
 
 		public static bool proverka(int tagescode)

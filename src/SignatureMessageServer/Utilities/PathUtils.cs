@@ -3,74 +3,68 @@ using System.IO;
 
 internal class PathUtils
 {
-	public static string AppendTrailingSeparator(string e)
+	public static string AppendTrailingSeparator(string path)
 	{
-		e = e.Trim();
-		if (e.Length > 0)
+		path = path.Trim();
+		if (path.Length > 0)
 		{
-			bool flag = e[0] == '/';
-			if (flag)
+			if (path[0] == '/')
 			{
-				bool flag2 = e[e.Length - 1] != '/';
-				if (flag2)
+				if (path[path.Length - 1] != '/')
 				{
-					e += "/";
+					path += "/";
 				}
 			}
 			else
 			{
-				bool flag3 = e[e.Length - 1] != '\\';
-				if (flag3)
+				if (path[path.Length - 1] != '\\')
 				{
-					e += "\\";
+					path += "\\";
 				}
 			}
 		}
-		return e;
+		return path;
 	}
 
-	public static string FormatFileSize(string e)
+	public static string FormatFileSize(string fileName)
 	{
-		string[] array = new string[]
+		string[] units = new string[]
 		{
 			"b",
 			"Kb",
 			"Mb",
 			"Gb"
 		};
-		double num = 0.0;
-		bool flag = File.Exists(e);
-		if (flag)
+		double size = 0.0;
+		if (File.Exists(fileName))
 		{
-			num = (double)new FileInfo(e).Length;
+			size = new FileInfo(fileName).Length;
 		}
-		int num2 = 0;
-		while (num >= 1024.0 && num2 + 1 < array.Length)
+		int unit = 0;
+		while (size >= 1024.0 && unit + 1 < units.Length)
 		{
-			num2++;
-			num /= 1024.0;
+			unit++;
+			size /= 1024.0;
 		}
-		return string.Format("{0:0.##} {1}", num, array[num2]);
+		return string.Format("{0:0.##} {1}", size, units[unit]);
 	}
 
-	public static string GetDirectoryPart(string e)
+	public static string GetDirectoryPart(string path)
 	{
-		if (e.Length > 0)
+		if (path.Length > 0)
 		{
-			bool flag = e[e.Length - 1] == '\\';
-			if (flag)
+			if (path[path.Length - 1] == '\\')
 			{
-				e = e.Remove(e.Length - 1, 1);
+				path = path.Remove(path.Length - 1, 1);
 			}
-			int num = e.Length - 1;
-			while (num >= 0)
+			int index = path.Length - 1;
+			while (index >= 0)
 			{
-				bool flag2 = e[num] == '\\';
-				if (flag2)
+				if (path[index] == '\\')
 				{
-					return e.Substring(0, num + 1);
+					return path.Substring(0, index + 1);
 				}
-				num--;
+				index--;
 			}
 		}
 		return "";
