@@ -27,9 +27,9 @@ namespace SignatureMessageServer
 
         private string dbHost;
         private int    dbPort;
-        private string dbDatabaseName;
-        private string dbLocal;
-        private string dbSyst;
+        private string dbPassword;
+        private string dmLocalIniFile;
+        private string dmSystIniFile;
 
         public FormMessage formMessage = null;
 
@@ -70,7 +70,7 @@ namespace SignatureMessageServer
         public void Prepare(
             string Host,
             int Port,
-            string DatabaseName, 
+            string Password, 
 			int		PatNr,
 			string	PatVorname, 
 			string	PatNachname,
@@ -88,12 +88,12 @@ namespace SignatureMessageServer
 			this.HelferKuerzel = HelferKuerzel;
             this.dbHost = Host;
             this.dbPort = Port;
-            this.dbDatabaseName = DatabaseName;
-            this.dbLocal = DMLocal_ini_File;
-            this.dbSyst = DMSyst_ini_File;
+            this.dbPassword = Password;
+            this.dmLocalIniFile = DMLocal_ini_File;
+            this.dmSystIniFile = DMSyst_ini_File;
 
             DatabaseAccess dbAccess = new DatabaseAccess();
-            if (dbAccess.Connect(Host, Port, DatabaseName))
+            if (dbAccess.Connect(Host, Port, Password))
             {
                 this.textBoxTo.Text = dbAccess.LoadTextField(PatNr);
             }
@@ -229,9 +229,9 @@ namespace SignatureMessageServer
 
                 DatabaseAccess dbAccess = new DatabaseAccess(); 
 
-                if (dbAccess.Connect(dbHost, dbPort, dbDatabaseName))
+                if (dbAccess.Connect(dbHost, dbPort, dbPassword))
                 {
-                    if (dbAccess.ResolveExportPath(this.dbLocal, this.PatNr, DefaultPath, ref fileName, ref relativFilename))
+                    if (dbAccess.ResolveExportPath(this.dmLocalIniFile, this.PatNr, DefaultPath, ref fileName, ref relativFilename))
                     {
                         
                         try
@@ -292,10 +292,10 @@ namespace SignatureMessageServer
             catch (EASendMail.SmtpServerException eSS)
             {
                 if (formEmailProgress != null) formEmailProgress.Close();
-                string buffer1 = string.Format(
+                string message = string.Format(
                     "SmtpServerException\n\nErrorMessage: {0}",
                     eSS.ErrorMessage);
-                MessageBox.Show(this, buffer1, Application.ProductName + " - Sendefehler",
+                MessageBox.Show(this, message, Application.ProductName + " - Sendefehler",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -303,11 +303,11 @@ namespace SignatureMessageServer
             {
                 if (formEmailProgress != null) formEmailProgress.Close();
 
-                string buffer2 = string.Format(
+                string message = string.Format(
                     "SocketException\n\nErrorCode: {0}, ErrorMessage: {1}",
                     eSC.ErrorCode, eSC.Message);
 
-                MessageBox.Show(this, buffer2, Application.ProductName + " - Sendefehler",
+                MessageBox.Show(this, message, Application.ProductName + " - Sendefehler",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -315,10 +315,10 @@ namespace SignatureMessageServer
             {
                 if (formEmailProgress != null) formEmailProgress.Close();
 
-                string buffer3 = string.Format(
+                string message = string.Format(
                     "Win32Exception\n\nErrorCode: {0}, ErrorMessage: {1}",
                     eW32.ErrorCode, eW32.Message);
-                MessageBox.Show(this, buffer3, Application.ProductName + " - Sendefehler",
+                MessageBox.Show(this, message, Application.ProductName + " - Sendefehler",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -326,10 +326,10 @@ namespace SignatureMessageServer
             {
                 if (formEmailProgress != null) formEmailProgress.Close();
 
-                string buffer4 = string.Format(
+                string message = string.Format(
                     "Exception\n\nException: {0}",
                     exE.Message);
-                MessageBox.Show(this, buffer4, Application.ProductName + " - Sendefehler",
+                MessageBox.Show(this, message, Application.ProductName + " - Sendefehler",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -449,13 +449,12 @@ namespace SignatureMessageServer
 
         protected override void Dispose(bool disposing)
         {
-            for ( ; disposing ; )
+            if (disposing)
             {
                 if (components != null)
                 {
                     components.Dispose();
                 }
-                break; 
             }
             base.Dispose(disposing); 
         }
@@ -721,21 +720,21 @@ namespace SignatureMessageServer
 
             this.LoadFromFile(doc_filename);
 
-            JalririaClass d1 = new JalririaClass();
-            AppConfig appConfig = new AppConfig(Path.GetDirectoryName(this.dbLocal));
-            if (d1.Open(Path.GetDirectoryName(this.dbLocal)))
+            JalririaClass jalririaClass = new JalririaClass();
+            AppConfig appConfig = new AppConfig(Path.GetDirectoryName(this.dmLocalIniFile));
+            if (jalririaClass.Open(Path.GetDirectoryName(this.dmLocalIniFile)))
             {
                 TXReplaceContainer rc = new TXReplaceContainer();
-                d1.SetDocumentData(PatNr, 0, "header.txt", 0, 0, "");
+                jalririaClass.SetDocumentData(PatNr, 0, "header.txt", 0, 0, "");
 
                 byte[] buffer; 
                 this.textControlEmailText.Save(out buffer, TXTextControl.BinaryStreamType.InternalUnicodeFormat);
                 rc.serverTextControl.Load(buffer, TXTextControl.BinaryStreamType.InternalUnicodeFormat);
-                rc.PrepareDocument(appConfig.StorageRoot, 0, ref d1, true);
+                rc.PrepareDocument(appConfig.StorageRoot, 0, ref jalririaClass, true);
                 rc.serverTextControl.Save(out buffer, TXTextControl.BinaryStreamType.InternalUnicodeFormat);
                 this.textControlEmailText.Load(buffer, TXTextControl.BinaryStreamType.InternalUnicodeFormat); 
             }
-            d1.Close();
+            jalririaClass.Close();
         }
 
         public bool LoadFromFile(string FileName )

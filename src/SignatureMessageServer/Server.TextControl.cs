@@ -28,7 +28,7 @@ namespace SignatureMessageServer
         public OptionalPrinterVariable OptionalPrinter;   // Verwalten optionaler Drucker und Parameter zur verwendung
 
 
-        // Constantents
+        // Constants
         private const int FR_PRIVATE = 0x10;
         private const int FR_NOT_ENUM = 0x20;
 
@@ -65,8 +65,8 @@ namespace SignatureMessageServer
         private string DruckerSchacht1 = "";
         private string DruckerSchacht2 = "";
         private bool DruckerDuplex = false;
-        private System.Drawing.Printing.PaperSource SchachtTaste = null;
-        private System.Drawing.Printing.PaperSource SchachtStart = null;
+        private System.Drawing.Printing.PaperSource Schacht1 = null;
+        private System.Drawing.Printing.PaperSource Schacht2 = null;
         private int printsteps = 0;
         private System.Drawing.Printing.PrintDocument DruckDokument = null;
         private int pagecount = 0;      // from printed document, not the server !!!
@@ -88,7 +88,7 @@ namespace SignatureMessageServer
             string IniFileName = Path.ChangeExtension(Application.ExecutablePath, ".ini");
             _LocalIni.LoadFromFile(IniFileName);
             Position_Duplikat = _LocalIni.ReadInteger("DuplikatSettings", "Position", 0);
-            FontSize_Duplikat = _LocalIni.ReadInteger("DuplikatSettings", "FontSize", Int32.Parse("16"));
+            FontSize_Duplikat = _LocalIni.ReadInteger("DuplikatSettings", "FontSize", 16);
 
             SignatureType = _LocalIni.ReadInteger("Unterschrift", "Type", 0);
             SignatureDevice = _LocalIni.ReadInteger("Unterschrift", "Device", 0);
@@ -107,10 +107,10 @@ namespace SignatureMessageServer
 
         private static int UnitToTWIPS(int value)
         {
-            using (Graphics graphics = Graphics.FromHwnd((IntPtr)0))
+            using (Graphics graphics = Graphics.FromHwnd(IntPtr.Zero))
             {
-                float f = (float)(1440 / graphics.DpiX);
-                return (int)((float)value * f);
+                float twipsPerPixel = 1440 / graphics.DpiX;
+                return (int)(value * twipsPerPixel);
             }
         }
 
@@ -119,20 +119,20 @@ namespace SignatureMessageServer
 
         private void DeleteHTMLImages(TXTextControl.ServerTextControl tx)
         {
-            List<TXTextControl.Image> rrr = new List<TXTextControl.Image>();
+            List<TXTextControl.Image> htmlImages = new List<TXTextControl.Image>();
 
             foreach (Image oImage in tx.Images)
             {
                 if (oImage.Name == "HTML-Image")
-                    rrr.Add(oImage);
+                    htmlImages.Add(oImage);
             }
 
-            foreach (Image oImage in rrr)
+            foreach (Image oImage in htmlImages)
             {
                 tx.Images.Remove(oImage);
             }
-            rrr.Clear();
-            rrr = null;
+            htmlImages.Clear();
+            htmlImages = null;
         }
 
 
@@ -252,8 +252,7 @@ namespace SignatureMessageServer
                     }
                     catch
                     {
-                        int l = replaceTextParameters.findText.Length;
-                        MessageBox.Show(l.ToString());
+                        MessageBox.Show(replaceTextParameters.findText.Length.ToString());
                     }
 
                     while (SearchStart != -1)
@@ -682,9 +681,9 @@ namespace SignatureMessageServer
                             }
                         }
 
-                        int literStart = oHeaderFooter.Find(replaceTextParameters.findText, 0, FindOptions.NoMessageBox);
+                        int HeaderFooterStart = oHeaderFooter.Find(replaceTextParameters.findText, 0, FindOptions.NoMessageBox);
 
-                        while (literStart != -1)
+                        while (HeaderFooterStart != -1)
                         {
                             switch (replaceTextParameters.Type)
                             {
@@ -705,7 +704,7 @@ namespace SignatureMessageServer
                                         oImage.HorizontalScaling = 100;
                                         oImage.VerticalScaling = 100;
                                         oImage.SaveMode = ImageSaveMode.SaveAsData;
-                                        oHeaderFooter.Images.Add(oImage, literStart);
+                                        oHeaderFooter.Images.Add(oImage, HeaderFooterStart);
                                     }
                                     break;
 
@@ -728,7 +727,7 @@ namespace SignatureMessageServer
                                         }
                                         oImage.SaveMode = ImageSaveMode.SaveAsData;
                                         oImage.ChangeZOrder(ZOrder.BringToFront);
-                                        oHeaderFooter.Images.Add(oImage, literStart);
+                                        oHeaderFooter.Images.Add(oImage, HeaderFooterStart);
                                     }
                                     break;
 
@@ -819,7 +818,7 @@ namespace SignatureMessageServer
                                         oHeaderFooter.Selection.Text = "[page]";
                                         oHeaderFooter.Selection.Start = ss + 6;
                                         oHeaderFooter.PageNumberFields.Add(pf1);
-                                        oHeaderFooter.Selection.Start = literStart + 11;
+                                        oHeaderFooter.Selection.Start = HeaderFooterStart + 11;
                                         oHeaderFooter.PageNumberFields.Add(pf2);
                                     }
                                     break;
@@ -831,7 +830,7 @@ namespace SignatureMessageServer
                                 return ReplaceCount;
                             }
 
-                            literStart = oHeaderFooter.Find(replaceTextParameters.findText, literStart + 1, FindOptions.NoMessageBox);
+                            HeaderFooterStart = oHeaderFooter.Find(replaceTextParameters.findText, HeaderFooterStart + 1, FindOptions.NoMessageBox);
                         }
                     }
                 }
@@ -864,9 +863,9 @@ namespace SignatureMessageServer
                             oMainText.Selection.Start = Start;
                             oMainText.Selection.Length = SearchStart - Start + findText_end.Length;
 
-                            bool add = false;
-                            foreach (string s in list) if (s == oMainText.Selection.Text) { add = true; break; }
-                            if (!add) list.Add(oMainText.Selection.Text);
+                            bool found = false;
+                            foreach (string s in list) if (s == oMainText.Selection.Text) { found = true; break; }
+                            if (!found) list.Add(oMainText.Selection.Text);
 
                             ReplaceCount += 1;
 
@@ -895,9 +894,9 @@ namespace SignatureMessageServer
                             oTextFrame.Selection.Start = Start;
                             oTextFrame.Selection.Length = SearchStart - Start + findText_end.Length;
 
-                            bool add = false;
-                            foreach (string s in list) if (s == oTextFrame.Selection.Text) { add = true; break; }
-                            if (!add) list.Add(oTextFrame.Selection.Text);
+                            bool found = false;
+                            foreach (string s in list) if (s == oTextFrame.Selection.Text) { found = true; break; }
+                            if (!found) list.Add(oTextFrame.Selection.Text);
 
                             ReplaceCount += 1;
 
@@ -932,9 +931,9 @@ namespace SignatureMessageServer
                                     oTextFrame.Selection.Start = Start;
                                     oTextFrame.Selection.Length = SearchStart2 - Start + findText_end.Length;
 
-                                    bool add = false;
-                                    foreach (string s in list) if (s == oTextFrame.Selection.Text) { add = true; break; }
-                                    if (!add) list.Add(oTextFrame.Selection.Text);
+                                    bool found = false;
+                                    foreach (string s in list) if (s == oTextFrame.Selection.Text) { found = true; break; }
+                                    if (!found) list.Add(oTextFrame.Selection.Text);
 
                                     ReplaceCount += 1;
 
@@ -961,14 +960,14 @@ namespace SignatureMessageServer
                             oHeaderFooter.Selection.Start = Start;
                             oHeaderFooter.Selection.Length = SearchStart - Start + findText_end.Length;
 
-                            bool add = false;
+                            bool found = false;
                             foreach (string s in list)
                                 if (s == oHeaderFooter.Selection.Text)
                                 {
-                                    add = true;
+                                    found = true;
                                     break;
                                 }
-                            if (!add) list.Add(oHeaderFooter.Selection.Text);
+                            if (!found) list.Add(oHeaderFooter.Selection.Text);
 
                             ReplaceCount += 1;
 
@@ -1068,9 +1067,9 @@ namespace SignatureMessageServer
 
         private bool FindHeader(ref string HTMLTemplateText, string sHinzufuegen, ref string sHeader, ref int Duplex)
         {
-            string hstasd = String.Format(@"<database (\w(.*)){0}/>", sHinzufuegen);
+            string pattern = String.Format(@"<database (\w(.*)){0}/>", sHinzufuegen);
 
-            System.Text.RegularExpressions.Match oMatch = System.Text.RegularExpressions.Regex.Match(HTMLTemplateText, hstasd);
+            System.Text.RegularExpressions.Match oMatch = System.Text.RegularExpressions.Regex.Match(HTMLTemplateText, pattern);
             if (oMatch.Success)
             {
                 sHeader = oMatch.Value;
@@ -1096,8 +1095,8 @@ namespace SignatureMessageServer
                 replaceProgress("...templates", 0, 0);
             }
 
-            List<string> findTokens1 = new List<string>();
-            if (LoadTokens(formular_path + "\\variablen.txt", ref findTokens1))
+            List<string> findTokens = new List<string>();
+            if (LoadTokens(formular_path + "\\variablen.txt", ref findTokens))
             {
                 if (replaceProgress != null)
                     replaceProgress("...header", 0, 0);
@@ -1125,8 +1124,8 @@ namespace SignatureMessageServer
                         }
                         else
                         {
-                            string rr = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", headerText[0], headerPath);
-                            MessageBox.Show(rr, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            string message = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", headerText[0], headerPath);
+                            MessageBox.Show(message, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
                 }
@@ -1157,8 +1156,8 @@ namespace SignatureMessageServer
                         }
                         else
                         {
-                            string rr = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", footerText[0], footerPath);
-                            MessageBox.Show(rr, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            string message = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", footerText[0], footerPath);
+                            MessageBox.Show(message, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
 
                     }
@@ -1193,8 +1192,8 @@ namespace SignatureMessageServer
                     }
                     else
                     {
-                        string rr = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", HeaderFooterText[0], HeaderFileName);
-                        MessageBox.Show(rr, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        string message = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", HeaderFooterText[0], HeaderFileName);
+                        MessageBox.Show(message, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
 
@@ -1225,8 +1224,8 @@ namespace SignatureMessageServer
                         }
                         else
                         {
-                            string rr = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", HeaderLabel, HeaderFileName);
-                            MessageBox.Show(rr, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            string message = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", HeaderLabel, HeaderFileName);
+                            MessageBox.Show(message, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
                 }
@@ -1257,8 +1256,8 @@ namespace SignatureMessageServer
                         }
                         else
                         {
-                            string rr = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", includeText[0], includePath);
-                            MessageBox.Show(rr, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            string message = string.Format("Template '{0}' not found.\nEXPECTED AT :\n{1}", includeText[0], includePath);
+                            MessageBox.Show(message, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
                 }
@@ -1303,7 +1302,7 @@ namespace SignatureMessageServer
                 {
                     ReplaceTextParameters rtp = new ReplaceTextParameters();
 
-                    if (Position_Duplikat == 1 || Position_Duplikat == 0)
+                    if (Position_Duplikat == (int)DuplikatPosition.DuplikatFooter || Position_Duplikat == (int)DuplikatPosition.DuplikatHeader)
                     {
                         rtp.Type = ReplaceTextType.ReplaceByText;
                         rtp.findText = "$DUPLIKAT$";
@@ -1312,7 +1311,7 @@ namespace SignatureMessageServer
                         rtp.ReplaceCount = 10000;
                         ReplaceText(rtp);
                     }
-                    else if (Position_Duplikat == 2)
+                    else if (Position_Duplikat == (int)DuplikatPosition.DuplikatText)
                     {
                         rtp.Type = ReplaceTextType.ReplaceByDuplikat;
                         rtp.findText = "$DUPLIKAT$";
@@ -1321,7 +1320,7 @@ namespace SignatureMessageServer
                         rtp.ReplaceCount = 10000;
                         ReplaceText(rtp);
                     }
-                    else if (Position_Duplikat == 3)
+                    else if (Position_Duplikat == (int)DuplikatPosition.DuplikatWatermark)
                     {
                         rtp.Type = ReplaceTextType.ReplaceByDuplikat;
                         rtp.findText = "$DUPLIKAT$";
@@ -1344,12 +1343,12 @@ namespace SignatureMessageServer
                 }
 
                 List<string> FoundTokens = new List<string>();
-                FindVariablen(ref findTokens1, ref FoundTokens);
+                FindVariablen(ref findTokens, ref FoundTokens);
 
                 for (int i = 0; i < FoundTokens.Count; i++)
                 {
-                    string s2 = "";
-                    int i2 = -1;
+                    string tokenText = "";
+                    int tokenType = -1;
                     if (replaceProgress != null)
                     {
                         replaceProgress(FoundTokens[i], i + 1, FoundTokens.Count);
@@ -1368,15 +1367,15 @@ namespace SignatureMessageServer
                         }
                         for (int k = 0; k < anz; k++)
                         {
-                            if (jalririaClass.ReplaceText(FoundTokens[i], ref s2, ref i2))
+                            if (jalririaClass.ReplaceText(FoundTokens[i], ref tokenText, ref tokenType))
                             {
-                                if (i2 == 0)
+                                if (tokenType == 0)
                                 {
                                     ReplaceTextParameters rtp = new ReplaceTextParameters();
                                     rtp.SectionType = ReplaceSectionType.SectionComplete;
                                     rtp.Type = ReplaceTextType.ReplaceByText;
                                     rtp.findText = FoundTokens[i];
-                                    rtp.newText = s2.TrimEnd();
+                                    rtp.newText = tokenText.TrimEnd();
                                     rtp.FileName = "";
                                     rtp.ReplaceCount = 1;
                                     rtp.ScaleWidth = -1;
@@ -1386,13 +1385,13 @@ namespace SignatureMessageServer
                                     rtp.duplikatPosition = DuplikatPosition.DuplikatText;
                                     ReplaceText(rtp);   // Sonderingste
                                 }
-                                else if (i2 == 1) //Data
+                                else if (tokenType == 1) //Data
                                 {
                                     ReplaceTextParameters rtp = new ReplaceTextParameters();
                                     rtp.SectionType = ReplaceSectionType.SectionComplete;
                                     rtp.Type = ReplaceTextType.ReplaceByText;
                                     rtp.findText = FoundTokens[i];
-                                    rtp.newText = s2.TrimEnd();
+                                    rtp.newText = tokenText.TrimEnd();
                                     rtp.FileName = "";
                                     rtp.ReplaceCount = 1;
                                     rtp.ScaleWidth = -1;
@@ -1407,15 +1406,15 @@ namespace SignatureMessageServer
                     }
                     else
                     {
-                        if (jalririaClass.ReplaceText(FoundTokens[i], ref s2, ref i2))
+                        if (jalririaClass.ReplaceText(FoundTokens[i], ref tokenText, ref tokenType))
                         {
-                            if (i2 == 0)
+                            if (tokenType == 0)
                             {
                                 ReplaceTextParameters rtp = new ReplaceTextParameters();
                                 rtp.SectionType = ReplaceSectionType.SectionComplete;
                                 rtp.Type = ReplaceTextType.ReplaceByText;
                                 rtp.findText = FoundTokens[i];
-                                rtp.newText = s2.TrimEnd();
+                                rtp.newText = tokenText.TrimEnd();
                                 rtp.FileName = "";
                                 rtp.ReplaceCount = 10000;
                                 rtp.ScaleWidth = -1;
@@ -1425,13 +1424,13 @@ namespace SignatureMessageServer
                                 rtp.duplikatPosition = DuplikatPosition.DuplikatText;
                                 ReplaceText(rtp);
                             }
-                            else if (i2 == 1) //Data
+                            else if (tokenType == 1) //Data
                             {
                                 ReplaceTextParameters rtp = new ReplaceTextParameters();
                                 rtp.SectionType = ReplaceSectionType.SectionComplete;
                                 rtp.Type = ReplaceTextType.ReplaceByText;
                                 rtp.findText = FoundTokens[i];
-                                rtp.newText = s2.TrimEnd();
+                                rtp.newText = tokenText.TrimEnd();
                                 rtp.FileName = "";
                                 rtp.ReplaceCount = 10000;
                                 rtp.ScaleWidth = -1;
@@ -1461,13 +1460,13 @@ namespace SignatureMessageServer
                             string file = oImage.Name.Substring("IMAGE=".Length, oImage.Name.Length - "IMAGE=".Length);
                             if (File.Exists(file))
                             {
-                                Bitmap bm2 = new Bitmap(file);
+                                Bitmap fileBitmap = new Bitmap(file);
 
                                 Bitmap newBM = new Bitmap(oImage.Size.Width, oImage.Size.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                                Graphics tgg = Graphics.FromImage(newBM);
-                                tgg.DrawImage(bm2, new Rectangle(0, 0, newBM.Width, newBM.Height));
-                                tgg.Dispose();
-                                bm2.Dispose();
+                                Graphics graphics = Graphics.FromImage(newBM);
+                                graphics.DrawImage(fileBitmap, new Rectangle(0, 0, newBM.Width, newBM.Height));
+                                graphics.Dispose();
+                                fileBitmap.Dispose();
 
                                 Image oImage2 = new Image(newBM);
                                 oImage2.Sizeable = true;
@@ -1541,13 +1540,13 @@ namespace SignatureMessageServer
                     replaceProgress("...signature", 95, 100);
                 }
 
-                ReplaceTextParameters replaceTextParameters1 = new ReplaceTextParameters();
-                replaceTextParameters1.SectionType = ReplaceSectionType.SectionHeaderFooter;
-                replaceTextParameters1.Type = ReplaceTextType.ReplaceByPageNumber;
-                replaceTextParameters1.findText = "[page]";
-                replaceTextParameters1.newText = "";
-                replaceTextParameters1.ReplaceCount = 10000;
-                ReplaceText(replaceTextParameters1);
+                ReplaceTextParameters pageNumberParameters = new ReplaceTextParameters();
+                pageNumberParameters.SectionType = ReplaceSectionType.SectionHeaderFooter;
+                pageNumberParameters.Type = ReplaceTextType.ReplaceByPageNumber;
+                pageNumberParameters.findText = "[page]";
+                pageNumberParameters.newText = "";
+                pageNumberParameters.ReplaceCount = 10000;
+                ReplaceText(pageNumberParameters);
 
                 if (RemoveEmptyPages)
                 {
@@ -1569,8 +1568,6 @@ namespace SignatureMessageServer
 
         public void ReplaceThreadMethod(object parameter)
         {
-            TXReplaceContainer threadParameters = (TXReplaceContainer)parameter;
-
             TXReplaceContainer localTextControl = new TXReplaceContainer();
             if (localTextControl.LoadDocument(outer_formular_path + @"\" + outer_SignatureDescriptionToken))
             {
@@ -1593,13 +1590,13 @@ namespace SignatureMessageServer
             try
             {
                 String line = null;
-                TextReader tr1 = new StreamReader(new FileStream(FileName, FileMode.Open, FileAccess.Read), Encoding.Default);
+                TextReader reader = new StreamReader(new FileStream(FileName, FileMode.Open, FileAccess.Read), Encoding.Default);
 
                 string line_trim = "";
 
                 do
                 {
-                    line = tr1.ReadLine();
+                    line = reader.ReadLine();
                     if (line != null)
                     {
                         line = line.Trim();
@@ -1622,8 +1619,8 @@ namespace SignatureMessageServer
                     }
                 }
                 while (line != null);
-                tr1.Close();
-                tr1 = null;
+                reader.Close();
+                reader = null;
                 return true;
             }
             catch (IOException oEx)
@@ -1647,11 +1644,11 @@ namespace SignatureMessageServer
 
                 if (SearchStart != -1)
                 {
-                    string Temp = Text.Substring(Start, SearchStart - Start + findText_end.Length);
+                    string tag = Text.Substring(Start, SearchStart - Start + findText_end.Length);
 
-                    bool add = false;
-                    foreach (string s in list) if (s == Temp) { add = true; break; }
-                    if (!add) list.Add(Temp);
+                    bool found = false;
+                    foreach (string s in list) if (s == tag) { found = true; break; }
+                    if (!found) list.Add(tag);
 
                     ReplaceCount += 1;
 
@@ -1692,25 +1689,25 @@ namespace SignatureMessageServer
 
         public static string PrepareDocument_SimpleText(string SimpleText, string formular_path, int AnzahlKopien, ref GalvoTix.JalririaClass jalririaClass, bool PreviewMode)
         {
-            List<string> findTokens1 = new List<string>();
-            if (LoadTokens(formular_path + @"\variablen.txt", ref findTokens1))
+            List<string> findTokens = new List<string>();
+            if (LoadTokens(formular_path + @"\variablen.txt", ref findTokens))
             {
                 List<string> FoundTokens = new List<string>();
-                FindVariablen_SimpleText(SimpleText, ref findTokens1, ref FoundTokens);
+                FindVariablen_SimpleText(SimpleText, ref findTokens, ref FoundTokens);
 
                 for (int i = 0; i < FoundTokens.Count; i++)
                 {
-                    string s2 = "";
-                    int i2 = -1;
-                    if (jalririaClass.ReplaceText(FoundTokens[i], ref s2, ref i2))
+                    string tokenText = "";
+                    int tokenType = -1;
+                    if (jalririaClass.ReplaceText(FoundTokens[i], ref tokenText, ref tokenType))
                     {
-                        if (i2 == 0)
+                        if (tokenType == 0)
                         {
-                            SimpleText = SimpleText.Replace(FoundTokens[i], s2.Trim());      // Sonderingste;
+                            SimpleText = SimpleText.Replace(FoundTokens[i], tokenText.Trim());      // Sonderingste;
                         }
-                        else if (i2 == 1) //Data
+                        else if (tokenType == 1) //Data
                         {
-                            SimpleText = SimpleText.Replace(FoundTokens[i], s2);      // Displayoption Text
+                            SimpleText = SimpleText.Replace(FoundTokens[i], tokenText);      // Displayoption Text
 
                         }
                     }
@@ -1881,25 +1878,25 @@ namespace SignatureMessageServer
                 ReplaceTextParameters rtp = new ReplaceTextParameters();
                 rtp.findText = "$DUPLIKAT$";
 
-                if (Position_Duplikat == 2)
+                if (Position_Duplikat == (int)DuplikatPosition.DuplikatText)
                 {
                     rtp.Type = ReplaceTextType.ReplaceByDuplikat;
                     rtp.newText = "";
                     rtp.duplikatPosition = DuplikatPosition.DuplikatText;
                 }
-                else if (Position_Duplikat == 0)
+                else if (Position_Duplikat == (int)DuplikatPosition.DuplikatHeader)
                 {
                     rtp.Type = ReplaceTextType.ReplaceByText;
                     rtp.newText = "";
                     rtp.duplikatPosition = DuplikatPosition.DuplikatHeader;
                 }
-                else if (Position_Duplikat == 1)
+                else if (Position_Duplikat == (int)DuplikatPosition.DuplikatFooter)
                 {
                     rtp.Type = ReplaceTextType.ReplaceByText;
                     rtp.newText = "";
                     rtp.duplikatPosition = DuplikatPosition.DuplikatFooter;
                 }
-                else if (Position_Duplikat == 3)
+                else if (Position_Duplikat == (int)DuplikatPosition.DuplikatWatermark)
                 {
                     rtp.Type = ReplaceTextType.ReplaceByDuplikat;
                     rtp.newText = "";
@@ -2087,23 +2084,21 @@ namespace SignatureMessageServer
                     oSection.Format.Landscape = true;
             }
 
-            SchachtTaste = null;
-            SchachtStart = null;
+            Schacht1 = null;
+            Schacht2 = null;
 
             if (replaceProgress != null)
                 replaceProgress("...DefaultPageSettings", 100, 100);
 
-            int booting = 0;
             foreach (System.Drawing.Printing.PaperSource oPS in DruckDokument.PrinterSettings.PaperSources)
             {
-                if (oPS.SourceName == DruckerSchacht1) SchachtTaste = oPS;
-                if (oPS.SourceName == DruckerSchacht2) SchachtStart = oPS;
-                booting++;
+                if (oPS.SourceName == DruckerSchacht1) Schacht1 = oPS;
+                if (oPS.SourceName == DruckerSchacht2) Schacht2 = oPS;
             }
 
-            if ((SchachtTaste != null) && (SchachtStart == null)) SchachtStart = SchachtTaste;
+            if ((Schacht1 != null) && (Schacht2 == null)) Schacht2 = Schacht1;
 
-            if (SchachtTaste != null) DruckDokument.DefaultPageSettings.PaperSource = SchachtTaste;
+            if (Schacht1 != null) DruckDokument.DefaultPageSettings.PaperSource = Schacht1;
 
             DruckDokument.QueryPageSettings += new System.Drawing.Printing.QueryPageSettingsEventHandler(DruckDokument_QueryPageSettings);
 
@@ -2121,19 +2116,19 @@ namespace SignatureMessageServer
                     {
                         DruckDokument.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(this.Print_PrintPageEventHandler);
 
-                        if (Position_Duplikat == 2)
+                        if (Position_Duplikat == (int)DuplikatPosition.DuplikatText)
                         {
                             foreach (Object oPart in serverTextControl.TextParts)
                             {
                                 TXTextControl.MainText oMainText = (oPart as TXTextControl.MainText);
                                 if (oMainText != null)
                                 {
-                                    foreach (Object oPart2 in oMainText.ApplicationFields)
+                                    foreach (Object oField in oMainText.ApplicationFields)
                                     {
-                                        TXTextControl.ApplicationField a1 = (oPart2 as TXTextControl.ApplicationField);
-                                        if (a1 != null)
-                                            if (a1.Name.Contains("Duplikat"))
-                                                a1.Text = "Duplikat";
+                                        TXTextControl.ApplicationField oApplicationField = (oField as TXTextControl.ApplicationField);
+                                        if (oApplicationField != null)
+                                            if (oApplicationField.Name.Contains("Duplikat"))
+                                                oApplicationField.Text = "Duplikat";
                                     }
                                 }
                             }
@@ -2161,17 +2156,17 @@ namespace SignatureMessageServer
 
             if (printsteps == 1)
             {
-                if (SchachtTaste != null)
+                if (Schacht1 != null)
                 {
-                    e.PageSettings.PaperSource = SchachtTaste;
+                    e.PageSettings.PaperSource = Schacht1;
                     e.PageSettings.PaperSize = DruckDokument.DefaultPageSettings.PaperSize;
                 }
             }
             else
             {
-                if (SchachtStart != null)
+                if (Schacht2 != null)
                 {
-                    e.PageSettings.PaperSource = SchachtStart;
+                    e.PageSettings.PaperSource = Schacht2;
                     e.PageSettings.PaperSize = DruckDokument.DefaultPageSettings.PaperSize;
                 }
             }
@@ -2181,21 +2176,21 @@ namespace SignatureMessageServer
         {
             if (AddDuplikat)
             {
-                if (Position_Duplikat == 0)
+                if (Position_Duplikat == (int)DuplikatPosition.DuplikatHeader)
                 {
                     // Header
-                    SizeF stringSize = e.Graphics.MeasureString("Duplikat", new Font(FontName_Duplikat, (float)FontSize_Duplikat));
+                    SizeF stringSize = e.Graphics.MeasureString("Duplikat", new Font(FontName_Duplikat, FontSize_Duplikat));
                     System.Drawing.StringFormat FormatHeader = new StringFormat();
                     FormatHeader.Alignment = StringAlignment.Center;
                     RectangleF vHeader = new RectangleF(e.PageBounds.Left,
                                                         0, e.PageBounds.Width, stringSize.Height);
 
-                    e.Graphics.DrawString("Duplikat", new Font(FontName_Duplikat, (float)FontSize_Duplikat), new SolidBrush(Color.Black), vHeader, FormatHeader);
+                    e.Graphics.DrawString("Duplikat", new Font(FontName_Duplikat, FontSize_Duplikat), new SolidBrush(Color.Black), vHeader, FormatHeader);
                 }
-                else if (Position_Duplikat == 1)
+                else if (Position_Duplikat == (int)DuplikatPosition.DuplikatFooter)
                 {
                     // Footer
-                    SizeF stringSize = e.Graphics.MeasureString("Duplikat", new Font(FontName_Duplikat, (float)FontSize_Duplikat));
+                    SizeF stringSize = e.Graphics.MeasureString("Duplikat", new Font(FontName_Duplikat, FontSize_Duplikat));
                     System.Drawing.StringFormat FormatHeader = new StringFormat();
                     FormatHeader.Alignment = StringAlignment.Center;
                     RectangleF vHeader = new RectangleF(e.PageBounds.Left,
@@ -2203,24 +2198,24 @@ namespace SignatureMessageServer
                                                         e.PageBounds.Width,
                                                         e.PageBounds.Bottom);
 
-                    e.Graphics.DrawString("Duplikat", new Font(FontName_Duplikat, (float)FontSize_Duplikat), new SolidBrush(Color.Black), vHeader, FormatHeader);
+                    e.Graphics.DrawString("Duplikat", new Font(FontName_Duplikat, FontSize_Duplikat), new SolidBrush(Color.Black), vHeader, FormatHeader);
                 }
-                else if (Position_Duplikat == 3)
+                else if (Position_Duplikat == (int)DuplikatPosition.DuplikatWatermark)
                 {
                     // Hintergrund
-                    System.Reflection.Assembly cur = System.Reflection.Assembly.GetExecutingAssembly();
-                    if (cur != null)
+                    System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
+                    if (assembly != null)
                     {
-                        string asfsd = "SignatureMessageServer.TXRLogo.png";
-                        System.IO.Stream Wef = cur.GetManifestResourceStream(asfsd);
-                        if (Wef != null)
+                        string resourceName = "SignatureMessageServer.TXRLogo.png";
+                        System.IO.Stream resourceStream = assembly.GetManifestResourceStream(resourceName);
+                        if (resourceStream != null)
                         {
-                            Bitmap lBitmap = new Bitmap(Wef);
-                            int x2 = (e.PageBounds.Width - lBitmap.Width) / 2;
-                            int y2 = (e.PageBounds.Height - lBitmap.Height) / 2;
-                            e.Graphics.DrawImage(lBitmap, new Rectangle(e.PageBounds.X + x2, e.PageBounds.Y + y2, lBitmap.Width, lBitmap.Height));
+                            Bitmap lBitmap = new Bitmap(resourceStream);
+                            int offsetX = (e.PageBounds.Width - lBitmap.Width) / 2;
+                            int offsetY = (e.PageBounds.Height - lBitmap.Height) / 2;
+                            e.Graphics.DrawImage(lBitmap, new Rectangle(e.PageBounds.X + offsetX, e.PageBounds.Y + offsetY, lBitmap.Width, lBitmap.Height));
                             lBitmap.Dispose();
-                            Wef.Dispose();
+                            resourceStream.Dispose();
                         }
                         else
                         {
@@ -2241,8 +2236,8 @@ namespace SignatureMessageServer
             serverTextControl.Select(start, 100000);
             if (serverTextControl.Selection.Text.Trim() != "")
             {
-                string OldText1 = serverTextControl.Selection.Text.TrimEnd();
-                serverTextControl.Select(start + OldText1.Length, 100000);
+                string lastPageText = serverTextControl.Selection.Text.TrimEnd();
+                serverTextControl.Select(start + lastPageText.Length, 100000);
             }
             serverTextControl.Selection.Text = "";
         }

@@ -203,8 +203,8 @@ namespace SignatureMessageServer
 		{
 			string cPath = PathUtils.AppendTrailingSeparator(Path.GetDirectoryName(Application.ExecutablePath));
 
-			IniFile Ini = new IniFile();				
-			bool bOk =  Ini.LoadFromFile(cPath + @"Formulare.ci");
+			IniFile ini = new IniFile();				
+			bool bOk =  ini.LoadFromFile(cPath + @"Formulare.ci");
 
 			if (bOk && formular_path.Length > 0 && DocumentFileName.Length > 0)
 			{
@@ -214,12 +214,12 @@ namespace SignatureMessageServer
 					if (DocumentFileName.IndexOf(@"\") == -1)
 						section = DocumentFileName.Trim();
 
-					if (Ini.SectionExists(section))					
+					if (ini.SectionExists(section))					
 					{
-						DruckerName = Ini.ReadString(section, "Drucker", "");
-						DruckerSchacht1 = Ini.ReadString(section, "DruckerSchacht", "");
-						DruckerSchacht2 = Ini.ReadString(section, "DruckerSchacht2", DruckerSchacht1);
-						DruckerDuplex   = Ini.ReadBool(section, "DruckerDuplex", false);
+						DruckerName = ini.ReadString(section, "Drucker", "");
+						DruckerSchacht1 = ini.ReadString(section, "DruckerSchacht", "");
+						DruckerSchacht2 = ini.ReadString(section, "DruckerSchacht2", DruckerSchacht1);
+						DruckerDuplex   = ini.ReadBool(section, "DruckerDuplex", false);
 
 						if (DruckerName != "")
 						{							
