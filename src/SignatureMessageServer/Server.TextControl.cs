@@ -808,18 +808,18 @@ namespace SignatureMessageServer
 
                                 case ReplaceTextType.ReplaceByTag:
                                     {
-                                        TXTextControl.PageNumberField pf1 = new TXTextControl.PageNumberField(1, TXTextControl.NumberFormat.ArabicNumbers);
-                                        TXTextControl.PageNumberField pf2 = new TXTextControl.PageNumberField(1, TXTextControl.NumberFormat.ArabicNumbers);
-                                        pf1.DoubledInputPosition = true;
-                                        pf1.ShowNumberOfPages = false;
-                                        pf2.ShowNumberOfPages = true;
-                                        pf2.DoubledInputPosition = true;
-                                        int ss = oHeaderFooter.Selection.Start;
+                                        TXTextControl.PageNumberField pageNumberField = new TXTextControl.PageNumberField(1, TXTextControl.NumberFormat.ArabicNumbers);
+                                        TXTextControl.PageNumberField numberOfPagesField = new TXTextControl.PageNumberField(1, TXTextControl.NumberFormat.ArabicNumbers);
+                                        pageNumberField.DoubledInputPosition = true;
+                                        pageNumberField.ShowNumberOfPages = false;
+                                        numberOfPagesField.ShowNumberOfPages = true;
+                                        numberOfPagesField.DoubledInputPosition = true;
+                                        int selectionStart = oHeaderFooter.Selection.Start;
                                         oHeaderFooter.Selection.Text = "[page]";
-                                        oHeaderFooter.Selection.Start = ss + 6;
-                                        oHeaderFooter.PageNumberFields.Add(pf1);
+                                        oHeaderFooter.Selection.Start = selectionStart + 6;
+                                        oHeaderFooter.PageNumberFields.Add(pageNumberField);
                                         oHeaderFooter.Selection.Start = HeaderFooterStart + 11;
-                                        oHeaderFooter.PageNumberFields.Add(pf2);
+                                        oHeaderFooter.PageNumberFields.Add(numberOfPagesField);
                                     }
                                     break;
                             }
