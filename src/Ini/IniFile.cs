@@ -290,8 +290,6 @@ namespace Ini
 						}
 					}
 					while (text != null);
-					textReader.Close();
-					textReader = null;
 					result = true;
 				}
 				catch (IOException ex)
